@@ -1,5 +1,4 @@
 using IXVEVO.SupportFramework.Common.Utilities;
-using HP.SupportSolutionsFramework.DeviceDetection;
 using System;
 using System.Diagnostics;
 using System.Management;

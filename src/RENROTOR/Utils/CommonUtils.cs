@@ -21,11 +21,12 @@ namespace RENROTOR.Utils
 
         /// <summary>
         /// 64-bit Windows is detected by the SysWOW64 folder on the system drive. This is
-        /// independent of the bitness of the current process.
+        /// independent of the bitness of the current process. Without a system directory (as under
+        /// Mono) the system counts as not 64-bit.
         /// </summary>
         public static bool Is64BitSystem()
         {
-            if (File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + "windows\\syswow64\\notepad.exe"))
+            if (!String.IsNullOrEmpty(Environment.SystemDirectory) && File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + "windows\\syswow64\\notepad.exe"))
             {
                 return true;
             }

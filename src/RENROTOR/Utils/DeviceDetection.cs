@@ -175,8 +175,10 @@ namespace RENROTOR.Utils
             bool flag1 = false;
             // The last path segment is the device id. It is used as the serial number when none is
             // stored.
-            string str1 = deviceKey.Name.Substring(deviceKey.Name.LastIndexOf("\\") + 1);
-            if (str1 == "Devices")
+            // Mono keeps a trailing backslash in the name and lower-cases it.
+            string keyName = deviceKey.Name.TrimEnd('\\');
+            string str1 = keyName.Substring(keyName.LastIndexOf("\\") + 1);
+            if (string.Compare(str1, "Devices", true) == 0)
             {
                 // The root "Devices" key is the PC itself. It is listed only on HP machines, and
                 // then it is always Active and may be Managed.

@@ -1,7 +1,6 @@
 using Hp.Bridge.Client.SDKs.DeviceDetectionSDK;
 using Hp.Bridge.Client.SDKs.DeviceDetectionSDK.JsonObjects;
 using IXVEVO.SupportFramework.Common.Utilities;
-using IXVEVO.SupportFramework.Interface;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
