@@ -33,6 +33,9 @@ namespace Hp.Bridge.Client.SDKs.WindowsRegistrySDK
         {
             return Task.Run(() =>
             {
+                // The registry holds no null string: such a write fails.
+                if (value == null)
+                    return false;
                 using (RegistryKey key = OpenKey(path, true))
                 {
                     key.SetValue(name, value, RegistryValueKind.String);
