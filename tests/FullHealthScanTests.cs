@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace RENROTOR.Tests
@@ -84,13 +85,13 @@ namespace RENROTOR.Tests
             {
                 using (Process other = Process.Start(wwahost, "-c \"sleep 30; :\" other"))
                 {
-                    System.Threading.Thread.Sleep(300);
+                    Thread.Sleep(300);
                     Assert.Empty(Posts(() => Assert.False(new FullHealthScan9().DORDALIOIsOpen())));
                     other.Kill();
                 }
                 using (Process window = Process.Start(wwahost, "-c \"sleep 30; :\" AD2F1837.HPSupportAssistant_x"))
                 {
-                    System.Threading.Thread.Sleep(300);
+                    Thread.Sleep(300);
                     Assert.Equal(new[] { "DORDALIOOpen" }, Posts(() => Assert.True(new FullHealthScan9().DORDALIOIsOpen())));
                     window.Kill();
                 }
@@ -104,13 +105,13 @@ namespace RENROTOR.Tests
         /// <summary>
         /// Runs the app-service scan against a provider script and returns its posts.
         /// </summary>
-        private static List<string> Scan(string provider, int timeout)
+        private static List<string> Scan(string provider, int timeout, int waitAfter = 0)
         {
             CommandLineParser.Parse(new[] { "-Timeout", timeout.ToString() });
             Environment.SetEnvironmentVariable("HPSFAppService", provider);
             try
             {
-                return Posts(() => new FullHealthScan9().StartFullHealthScanAsync().Wait());
+                return Posts(() => { new FullHealthScan9().StartFullHealthScanAsync().Wait(); Thread.Sleep(waitAfter); });
             }
             finally
             {
@@ -132,8 +133,8 @@ namespace RENROTOR.Tests
             string provider = Provider("cat > \"$0.in\"\nsleep 2.5\necho '{\"HealthScanStatus\": \"OK\"}'");
             try
             {
-                // 20 seconds give a tick each second.
-                List<string> posts = Scan(provider, 20);
+                // 20 seconds give a tick each second; no tick may follow the status.
+                List<string> posts = Scan(provider, 20, 1500);
 
                 Assert.Equal("OK", posts.Last());
                 Assert.InRange(posts.Count(p => p == "InProgress"), 2, 4);
