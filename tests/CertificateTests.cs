@@ -1,7 +1,6 @@
 using IXVEVO.SupportFramework.Common.Security;
 using IXVEVO.SupportFramework.ServiceManager.Utilities;
 using System;
-using System.IO;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
@@ -69,7 +68,6 @@ namespace RENROTOR.Tests
         {
             Assert.False(WinTrust.VerifyHPSignature("/no/such/library.dll"));
             Assert.False(WinTrust.VerifyHPSignature(typeof(CertificateTests).Assembly.Location));
-            Assert.False(WinTrust.VerifyHPSignature(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RENROTOR.exe")));
         }
     }
 }

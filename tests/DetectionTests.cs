@@ -19,6 +19,9 @@ namespace RENROTOR.Tests
         {
             using (var run = new ProgramRun())
             {
+                // The default printer's port, as the print spooler keeps it, is this printer's address.
+                run.Set(@"HKCU\Software\Microsoft\Windows NT\CurrentVersion\Windows", "Device", "Office Printer,winspool,Ne01:");
+                run.Set(@"HKLM\SYSTEM\CurrentControlSet\Control\Print\Printers\Office Printer", "Port", "10.0.0.5");
                 run.Detect(new { SerialNumber = "CN1234567890", ModelNumber = "ABC12A#B19", ModelName = "Office 123", DeviceType = "Printer", DiscoveryProtocol = "SNMP", LastDetectMethod = "WSD", Ipv4Address = "10.0.0.5" },
                            new { SerialNumber = "TH98765432", ModelNumber = "XYZ34B", ModelName = "Laser 456", DeviceType = "USB", DiscoveryProtocol = "USB", VidPid = "03F0_1234" });
 
@@ -32,7 +35,8 @@ namespace RENROTOR.Tests
                 Assert.Equal("WSD", run.Get(key, "DetectMethod"));
                 Assert.Equal("10.0.0.5", run.Get(key, "Location"));
                 Assert.Equal("True", run.Get(key, "Active"));
-                Assert.Equal("false", run.Get(key, "IsDefaultPrinter"));
+                Assert.Equal("true", run.Get(key, "IsDefaultPrinter"));
+                Assert.Equal("false", run.Get(Devices + "TH98765432", "IsDefaultPrinter"));
                 Assert.Equal("USB", run.Get(Devices + "TH98765432", "DetectMethod"));
                 Assert.Equal("03F0_1234", run.Get(Devices + "TH98765432", "VidPid"));
                 Assert.Equal(DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture), run.Get(Devices, "DevicesScanned"));

@@ -26,7 +26,7 @@ namespace RENROTOR.Tests
 
         /// <summary>
         /// The BIOS gives serial 5CG1234567 and product 1A2B3C4#ABA. A matching context goes on to
-        /// the credentials, which fail without a token.
+        /// the credentials, which fail with the cloud's empty answer.
         /// </summary>
         [Theory]
         [InlineData("1A2B3C4/#ABA", "5cg1234567", "Error")]
@@ -39,7 +39,7 @@ namespace RENROTOR.Tests
             {
                 run.HpMachine();
 
-                var post = run.Post("-UpdatesScan", "FullHealthScan", "-Pn", productNumber, "-Sn", serialNumber);
+                var post = run.Post("-UpdatesScan", "FullHealthScan", "-Pn", productNumber, "-Sn", serialNumber, "-Token", "session-token");
 
                 Assert.Equal(status, ProgramRun.Status(post)["HealthScan"]);
             }

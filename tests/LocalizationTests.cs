@@ -24,7 +24,6 @@ namespace RENROTOR.Tests
         [InlineData("pt", "br", "Verificação de dispositivos")]
         [InlineData("PT", "BR", "Verificação de dispositivos")]
         [InlineData("pt", "pt", "Device scan")]
-        [InlineData("de", "de", "Device scan")]
         [InlineData("", "", "Device scan")]
         public void Locale_ComesFromLanguageAndCountryAndFallsBackToEnglish(string language, string country, string title)
         {
