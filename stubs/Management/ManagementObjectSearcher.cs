@@ -85,11 +85,12 @@ namespace System.Management
         private static List<ManagementObject> Processes(string processId)
         {
             var found = new List<ManagementObject>();
-            string file = "/proc/" + int.Parse(processId) + "/cmdline";
+            int id = int.Parse(processId);
+            string file = "/proc/" + id + "/cmdline";
             if (File.Exists(file))
             {
                 ManagementObject process = new ManagementObject();
-                process["ProcessId"] = int.Parse(processId);
+                process["ProcessId"] = id;
                 process["CommandLine"] = File.ReadAllText(file).TrimEnd('\0').Replace('\0', ' ');
                 found.Add(process);
             }
