@@ -46,8 +46,18 @@ namespace RENROTOR.Tests
             {
                 run.Detect(new { SerialNumber = "CNINK00001", ModelNumber = "ABC12A", DiscoveryProtocol = "SNMP", Ipv4Address = "10.0.0.5" });
                 DataFiles(run, "CNINK00001", "1234", Consumable("ink", "K", "45", "ok", "true"), Consumable("inkCartridge", "CMY", "10", "low"));
+                // A remote printer, kept under the current user, is posted with the values of the same run.
+                foreach (var value in new[] { "ProductNumber|ABC12A", "ProductName|Remote", "Location|10.0.0.9", "NickName|Office" })
+                    run.Set(@"HKCU\Software\HP\HPSF\Devices\CNREMOTE01", value.Split('|')[0], value.Split('|')[1]);
+                DataFiles(run, "CNREMOTE01", "77", Consumable("ink", "K", "60", "ok", "false"));
 
-                var printer = ProgramRun.Device(run.Post(), "CNINK00001");
+                var post = run.Post();
+                var printer = ProgramRun.Device(post, "CNINK00001");
+                var remote = ProgramRun.Device(post, "CNREMOTE01");
+                Assert.Equal("77", remote["UsedPaperCount"]);
+                Assert.Equal("0", remote["Masl"]);
+                var remoteLevel = new JavaScriptSerializer().Deserialize<InkLevelsHistory>((string)remote["Inklevels"]).C.Single();
+                Assert.Equal("K ok 60", remoteLevel.N + " " + remoteLevel.S + " " + remoteLevel.L);
 
                 Assert.Equal("1234", printer["UsedPaperCount"]);
                 Assert.Equal("1", printer["Masl"]);

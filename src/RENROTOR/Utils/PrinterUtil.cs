@@ -384,7 +384,7 @@ namespace RENROTOR.Utils
                         {
                             // The value name is type_label and the data is state:level. For
                             // example, label K, state "ok" and level "45" store ink_K = "ok:45".
-                            Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + "\\" + serialNumber, true).SetValue(type + "_" + ink.Cartridge.N, ink.Cartridge.S + ":" + ink.Cartridge.L);
+                            Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + serialNumber, true).SetValue(type + "_" + ink.Cartridge.N, ink.Cartridge.S + ":" + ink.Cartridge.L);
                         }
                         else
                         {
@@ -718,7 +718,7 @@ namespace RENROTOR.Utils
 
                         if (isRemote)
                         {
-                            Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + "\\" + serialNumber, true).SetValue("pCount", paperCount);
+                            Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + serialNumber, true).SetValue("pCount", paperCount);
                         }
                         else
                         {
@@ -876,7 +876,7 @@ namespace RENROTOR.Utils
                     {
                         if (isRemote)
                         {
-                            Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + "\\" + serialNumber, true).SetValue("Masl", isMasl);
+                            Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + serialNumber, true).SetValue("Masl", isMasl);
                         }
                         else
                         {
