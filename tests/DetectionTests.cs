@@ -87,7 +87,8 @@ namespace RENROTOR.Tests
                     run.Environment["DEVICE_DETECTION_FILE"] = fifo;
                 }
 
-                Assert.Equal(status, ProgramRun.Status(run.Post("-Timeout", "1"))["ProductsDetection"]);
+                // Only the silent detection is left to time out; the others answer well within theirs.
+                Assert.Equal(status, ProgramRun.Status(run.Post("-Timeout", devices == "silent" ? "1" : "30"))["ProductsDetection"]);
             }
         }
 

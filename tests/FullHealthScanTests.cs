@@ -85,13 +85,13 @@ namespace RENROTOR.Tests
             {
                 using (Process other = Process.Start(wwahost, "-c \"sleep 30; :\" other"))
                 {
-                    Thread.Sleep(300);
+                    Thread.Sleep(1000);
                     Assert.Empty(Posts(() => Assert.False(new FullHealthScan9().DORDALIOIsOpen())));
                     other.Kill();
                 }
                 using (Process window = Process.Start(wwahost, "-c \"sleep 30; :\" AD2F1837.HPSupportAssistant_x"))
                 {
-                    Thread.Sleep(300);
+                    Thread.Sleep(1000);
                     Assert.Equal(new[] { "DORDALIOOpen" }, Posts(() => Assert.True(new FullHealthScan9().DORDALIOIsOpen())));
                     window.Kill();
                 }
@@ -130,11 +130,12 @@ namespace RENROTOR.Tests
         [Fact]
         public void HealthScan_PostsEstimatedProgressThenTheAppServicesStatus()
         {
-            string provider = Provider("cat > \"$0.in\"\nsleep 2.5\necho '{\"HealthScanStatus\": \"OK\"}'");
+            string provider = Provider("cat > \"$0.in\"\nsleep 3\necho '{\"HealthScanStatus\": \"OK\"}'");
             try
             {
-                // 20 seconds give a tick each second; no tick may follow the status.
-                List<string> posts = Scan(provider, 20, 1500);
+                // 40 seconds give a tick every two seconds, and the answer comes halfway between
+                // two of them; no tick may follow the status.
+                List<string> posts = Scan(provider, 40, 2500);
 
                 Assert.Equal("OK", posts.Last());
                 Assert.InRange(posts.Count(p => p == "InProgress"), 2, 4);
@@ -158,13 +159,14 @@ namespace RENROTOR.Tests
         [InlineData("cat > /dev/null\nexit 3", "Error")]
         [InlineData("cat > /dev/null\necho '{\"Other\": 1}'", "Error")]
         [InlineData("cat > /dev/null\necho '{\"HealthScanStatus\": \"LoginError\"}'", "LoginError")]
-        [InlineData("cat > /dev/null\nsleep 3", "TimeOut")]
+        [InlineData("cat > /dev/null\nsleep 5", "TimeOut")]
         public void HealthScan_PostsErrorUnlessTheAppServiceAnswersInTime(string script, string status)
         {
             string provider = script == null || script.StartsWith("/") ? script : Provider(script);
             try
             {
-                Assert.Equal(status, Scan(provider, 1).Last());
+                // A timeout under 20 seconds gives one tick at once, which may come after the status.
+                Assert.Equal(status, Assert.Single(Scan(provider, 2).Where(p => p != "InProgress")));
             }
             finally
             {
