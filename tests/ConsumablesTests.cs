@@ -47,8 +47,11 @@ namespace RENROTOR.Tests
                 run.Detect(new { SerialNumber = "CNINK00001", ModelNumber = "ABC12A", DiscoveryProtocol = "SNMP", Ipv4Address = "10.0.0.5" });
                 DataFiles(run, "CNINK00001", "1234", Consumable("ink", "K", "45", "ok", "true"), Consumable("inkCartridge", "CMY", "10", "low"));
                 // A remote printer, kept under the current user, is posted with the values of the same run.
-                foreach (var value in new[] { "ProductNumber|ABC12A", "ProductName|Remote", "Location|10.0.0.9", "NickName|Office" })
-                    run.Set(@"HKCU\Software\HP\HPSF\Devices\CNREMOTE01", value.Split('|')[0], value.Split('|')[1]);
+                const string remoteKey = @"HKCU\Software\HP\HPSF\Devices\CNREMOTE01";
+                run.Set(remoteKey, "ProductNumber", "ABC12A");
+                run.Set(remoteKey, "ProductName", "Remote");
+                run.Set(remoteKey, "Location", "10.0.0.9");
+                run.Set(remoteKey, "NickName", "Office");
                 DataFiles(run, "CNREMOTE01", "77", Consumable("ink", "K", "60", "ok", "false"));
 
                 var post = run.Post();
@@ -56,8 +59,8 @@ namespace RENROTOR.Tests
                 var remote = ProgramRun.Device(post, "CNREMOTE01");
                 Assert.Equal("77", remote["UsedPaperCount"]);
                 Assert.Equal("0", remote["Masl"]);
-                var remoteLevel = new JavaScriptSerializer().Deserialize<InkLevelsHistory>((string)remote["Inklevels"]).C.Single();
-                Assert.Equal("K ok 60", remoteLevel.N + " " + remoteLevel.S + " " + remoteLevel.L);
+                var remoteLevels = new JavaScriptSerializer().Deserialize<InkLevelsHistory>((string)remote["Inklevels"]);
+                Assert.Equal(new[] { "K ok 60" }, remoteLevels.C.Select(c => c.N + " " + c.S + " " + c.L));
 
                 Assert.Equal("1234", printer["UsedPaperCount"]);
                 Assert.Equal("1", printer["Masl"]);
