@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -116,8 +115,9 @@ namespace RENROTOR.Tests
             }
             finally
             {
-                // Lets the waiting scan end.
-                Task.Run(() => File.WriteAllText(catalog, "[]")).Wait(5000);
+                // Lets the waiting scan end; another process writes, as Mono refuses a second
+                // opener of the pipe in this one.
+                Process.Start("sh", "-c \"echo [] > " + catalog + "\"").WaitForExit(5000);
                 File.Delete(catalog);
             }
         }
