@@ -1,5 +1,5 @@
-/* Stand-in for the two Advapi32.dll calls that Resource.cs makes for its REG: conditions:
- * RegOpenKeyEx and RegQueryValueEx, read from the files where Mono keeps its registry.
+/* Stand-in for the three Advapi32.dll calls that Resource.cs makes for its REG: conditions:
+ * RegOpenKeyEx, RegQueryValueEx and RegCloseKey, over the files where Mono keeps its registry.
  * LocalMachine lies under $MONO_REGISTRY_PATH (else /etc/mono/registry), CurrentUser under
  * $HOME/.mono/registry; each key is a lower-case folder whose values.xml holds
  * <value name="..." type="string">...</value>. Mono passes the strings as UTF-8. */
@@ -56,6 +56,13 @@ unsigned int RegOpenKeyEx(unsigned long hKey, const char *lpSubKey, unsigned int
     if (stat(path, &st) != 0 || !S_ISDIR(st.st_mode))
         return ERROR_FILE_NOT_FOUND;
     *phkResult = strdup(path);
+    return ERROR_SUCCESS;
+}
+
+/* The handle is the key's folder that RegOpenKeyEx allocated. */
+int RegCloseKey(char *hKey)
+{
+    free(hKey);
     return ERROR_SUCCESS;
 }
 

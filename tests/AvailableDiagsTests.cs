@@ -67,13 +67,21 @@ namespace RENROTOR.Tests
         public void AvailableDiags_CheckTheChildrenOfEachDevice()
         {
             string tool = Path.GetTempFileName();
+            // A tool with no Path is looked for in the framework's Resources folder under Program
+            // Files, which is empty under Mono.
+            const string installed = "/HP/HP Support Framework/Resources/installed-tool.exe";
+            bool madeFolder = !Directory.Exists("/HP");
+            Directory.CreateDirectory(Path.GetDirectoryName(installed));
+            File.WriteAllText(installed, "");
             string config = Config(
                 Resource("FileDiag", "Tool", "Printer_Diagnostics", "<Child>" + tool + "</Child>"),
                 Resource("MissingFileDiag", "Tool", "Printer_Diagnostics", "<Child>/no/such/tool</Child>"),
                 Resource("RegDiag", "Tool", "Printer_Diagnostics", @"<Child>REG:[DORDALIODevice]\Location=10.0.0.5</Child>"),
                 Resource("NotRegDiag", "Tool", "Printer_Diagnostics", @"<Child>-REG:[DORDALIODevice]\Location=10.0.0.5</Child>"),
                 Resource("ValueDiag", "Tool", "Printer_Diagnostics", @"<Child>REG:[DORDALIODevice]\Location</Child>"),
-                Resource("RemoteDiag", "Tool", "Printer_Diagnostics", "<RemoteSupport>1</RemoteSupport>"));
+                Resource("RemoteDiag", "Tool", "Printer_Diagnostics", "<RemoteSupport>1</RemoteSupport>"),
+                "<Resource><Name>InstalledDiag</Name><Title>t</Title><Type>Tool</Type><Command>\"installed-tool.exe\" /run</Command><Category>Printer_Diagnostics</Category></Resource>",
+                "<Resource><Name>MissingDiag</Name><Title>t</Title><Type>Tool</Type><Command>missing-tool.exe</Command><Category>Printer_Diagnostics</Category></Resource>");
             try
             {
                 using (var run = new ProgramRun(config))
@@ -87,15 +95,18 @@ namespace RENROTOR.Tests
 
                     var post = run.Post();
 
-                    Assert.Equal("FileDiag,RegDiag,ValueDiag,RemoteDiag", ProgramRun.Device(post, "PRINTER001")["AvailableDiags"]);
-                    Assert.Equal("FileDiag,NotRegDiag,ValueDiag,RemoteDiag", ProgramRun.Device(post, "PRINTER002")["AvailableDiags"]);
-                    Assert.Equal("FileDiag,NotRegDiag,RemoteDiag", ProgramRun.Device(post, "PRINTER003")["AvailableDiags"]);
+                    Assert.Equal("FileDiag,RegDiag,ValueDiag,RemoteDiag,InstalledDiag", ProgramRun.Device(post, "PRINTER001")["AvailableDiags"]);
+                    Assert.Equal("FileDiag,NotRegDiag,ValueDiag,RemoteDiag,InstalledDiag", ProgramRun.Device(post, "PRINTER002")["AvailableDiags"]);
+                    Assert.Equal("FileDiag,NotRegDiag,RemoteDiag,InstalledDiag", ProgramRun.Device(post, "PRINTER003")["AvailableDiags"]);
                     Assert.Equal("RemoteDiag", ProgramRun.Device(post, "REMOTE0001")["AvailableDiags"]);
                 }
             }
             finally
             {
                 File.Delete(tool);
+                File.Delete(installed);
+                if (madeFolder)
+                    Directory.Delete("/HP", true);
             }
         }
     }

@@ -111,14 +111,17 @@ namespace RENROTOR.Tests
         }
 
         /// <summary>
-        /// Three detected printers; each case sets the default printer's name and the registry
-        /// values that one rule reads, and the first rule that matches wins.
+        /// Four detected printers, the first on USB without an address; each case sets the default
+        /// printer's name and the registry values that one rule reads, and the first rule that
+        /// matches wins.
         /// </summary>
         [Theory]
         // The port is the address, though the model name would match Alpha.
         [InlineData("Alpha 100 series", "BBBBBBBBBB", @"HKLM\SYSTEM\CurrentControlSet\Control\Print\Printers\Alpha 100 series|Port|10.0.0.2")]
         [InlineData("npiB printer", "BBBBBBBBBB", @"HKLM\SYSTEM\CurrentControlSet\Control\Print\Printers\npiB printer|Port|USB001")]
         [InlineData("Office", "CCCCCCCCCC", @"HKLM\SYSTEM\CurrentControlSet\Control\Print\Printers\Office\PrinterDriverData|HPEWSIPAddress|10.0.0.3")]
+        // The address stands whole: 10.0.0.1 is not the printer at 10.0.0.10.
+        [InlineData("Office", null, @"HKLM\SYSTEM\CurrentControlSet\Control\Print\Printers\Office\PrinterDriverData|HPEWSIPAddress|http://10.0.0.10/")]
         [InlineData("Office", "BBBBBBBBBB", @"HKLM\SYSTEM\CurrentControlSet\Control\Print\Printers\Office\PrinterDriverData|HPEWSIPAddress|http://npib.local")]
         // The port monitor gives Alpha's address, though the model name would match Beta.
         [InlineData("Beta 250", "AAAAAAAAAA", @"HKLM\SYSTEM\CurrentControlSet\Control\Print\Printers\Beta 250|Port|Ne01", @"HKLM\SYSTEM\CurrentControlSet\Control\Print\Monitors\Standard TCP/IP Port\Ports\Ne01|IPAddress|10.0.0.1")]
@@ -141,6 +144,7 @@ namespace RENROTOR.Tests
                 }
                 var printers = new List<DeviceDetectionObjects>
                 {
+                    new DeviceDetectionObjects { SerialNumber = "UUUUUUUUUU", ModelName = "USB only", DeviceType = "USB" },
                     new DeviceDetectionObjects { SerialNumber = "AAAAAAAAAA", Ipv4Address = "10.0.0.1", HostName = "npiA", ModelName = "Alpha 100 series", IsDefault = "true" },
                     new DeviceDetectionObjects { SerialNumber = "BBBBBBBBBB", Ipv4Address = "10.0.0.2", HostName = "npiB", ModelName = "Beta 250" },
                     new DeviceDetectionObjects { SerialNumber = "CCCCCCCCCC", Ipv4Address = "10.0.0.3", ModelName = "Gamma 400 Pro" }

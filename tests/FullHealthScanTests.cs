@@ -165,7 +165,7 @@ namespace RENROTOR.Tests
             string provider = script == null || script.StartsWith("/") ? script : Provider(script);
             try
             {
-                // A timeout under 20 seconds gives one tick at once, which may come after the status.
+                // Two seconds give a tick every 100 ms, and one may come after the status.
                 Assert.Equal(status, Assert.Single(Scan(provider, 2).Where(p => p != "InProgress")));
             }
             finally

@@ -50,7 +50,7 @@ namespace RENROTOR.Controls
         /// link.
         /// </summary>
         private void SeLinkColor() {
-            this.Font = new Font(new FontFamily("Arial"), 9.75F, FontStyle.Regular);
+            this.Font = linkFont;
             this.BackColor = Color.White;
             this.Cursor = Cursors.Hand;
             this.Invalidate();
@@ -61,6 +61,9 @@ namespace RENROTOR.Controls
         Color hpRedNormal = System.Drawing.ColorTranslator.FromHtml("#FFD7410B");
         Color hpRedHiLite = System.Drawing.ColorTranslator.FromHtml("#C1401A");
         Color linkColor = System.Drawing.ColorTranslator.FromHtml("#007DBA");
+        // One font for each style, so restyling reuses them instead of making new ones.
+        Font normalFont = new Font(new FontFamily("Arial"), 9.75F, FontStyle.Bold);
+        Font linkFont = new Font(new FontFamily("Arial"), 9.75F, FontStyle.Regular);
         /// <summary>
         /// 构造函数
         /// </summary>
@@ -123,6 +126,8 @@ namespace RENROTOR.Controls
             SizeF textSize = g.MeasureString(this.Text, this.Font);
             // Centres the text from its measured size; long text is not clipped or wrapped.
             g.DrawString(this.Text, this.Font, foreBrush, this.Width / 2 - textSize.Width / 2, this.Height / 2 - textSize.Height / 2);
+            mySolidBrush.Dispose();
+            foreBrush.Dispose();
         }
 
         private void HPButton_MouseEnter(object sender, System.EventArgs e) {
@@ -144,7 +149,7 @@ namespace RENROTOR.Controls
         /// </summary>
         private void SetNormalColor() {
             _IsLinkButton = false;
-            this.Font = new Font(new FontFamily("Arial"), 9.75F, FontStyle.Bold);
+            this.Font = normalFont;
             // A disabled button is painted grey with the default cursor whatever its colour
             // choice.
             if (Enabled) {

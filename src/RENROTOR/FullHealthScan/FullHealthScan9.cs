@@ -120,7 +120,7 @@ namespace RENROTOR.FullHealthScan
                         // wins.
                         timeoutHealthScan.Cancel();
                         // Awaiting again rethrows any scan failure into the catch below, which
-                        // only logs it.
+                        // stops the progress and posts "Error".
                         s_HealthScanStatus = await healthScanTask;
                     }
                     else
@@ -139,6 +139,8 @@ namespace RENROTOR.FullHealthScan
                 {
                     DebugLog.LogDebugMessage("FullHealthScan9 - StartFullHealthScan() - Exception: " + e.Message, IndentType.None);
                 }
+                StopEstimateProgressMonitor();
+                PostHealthScanStatus(status_Error, 100);
             }
         }
 

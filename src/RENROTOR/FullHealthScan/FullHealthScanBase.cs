@@ -118,12 +118,17 @@ namespace RENROTOR.FullHealthScan
                     if (response.Data != null)
                     {
                         // Copies the raw Data JSON text from the first '{' after the tag to the
-                        // first '}'. A nested object inside Data would therefore be cut short.
+                        // '}' that closes it, so a nested object inside Data stays whole.
                         int indexOfDataTag = awsResponse.IndexOf("\"Data\":");
                         if (indexOfDataTag > 0)
                         {
                             indexOfDataTag = awsResponse.IndexOf("{", indexOfDataTag);
-                            int indexOfDataTagEnd = awsResponse.IndexOf("}", indexOfDataTag);
+                            int indexOfDataTagEnd = indexOfDataTag;
+                            for (int depth = 1; depth > 0; )
+                            {
+                                indexOfDataTagEnd = awsResponse.IndexOfAny(new[] { '{', '}' }, indexOfDataTagEnd + 1);
+                                depth += awsResponse[indexOfDataTagEnd] == '{' ? 1 : -1;
+                            }
                             _data = awsResponse.Substring(indexOfDataTag, indexOfDataTagEnd - indexOfDataTag + 1);
                         }
                     }
@@ -190,39 +195,41 @@ namespace RENROTOR.FullHealthScan
             try
             {
 
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_progressRegPath);
-                if (key != null)
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_progressRegPath))
                 {
-                    // When the desktop app is installed the value is a result code: "0" means
-                    // finished OK and "25" means finished with an error; other values are ignored.
-                    if (CommonUtils.DORDALIODesktopIsInstalled())
+                    if (key != null)
                     {
-                        switch ((string)key.GetValue(_progressRegName, "0"))
+                        // When the desktop app is installed the value is a result code: "0" means
+                        // finished OK and "25" means finished with an error; other values are ignored.
+                        if (CommonUtils.DORDALIODesktopIsInstalled())
                         {
-                            case "0":
-                                if (_healthScanFinishedEvent != null)
-                                {
-                                    _healthScanFinishedEvent.Set();
-                                }
-                                PostHealthScanStatus(status_OK, 100);
-                                break;
-                            case "25":
-                                if (_healthScanFinishedEvent != null)
-                                {
-                                    _healthScanFinishedEvent.Set();
-                                }
-                                PostHealthScanStatus(status_Error, 100);
-                                break;
+                            switch ((string)key.GetValue(_progressRegName, "0"))
+                            {
+                                case "0":
+                                    if (_healthScanFinishedEvent != null)
+                                    {
+                                        _healthScanFinishedEvent.Set();
+                                    }
+                                    PostHealthScanStatus(status_OK, 100);
+                                    break;
+                                case "25":
+                                    if (_healthScanFinishedEvent != null)
+                                    {
+                                        _healthScanFinishedEvent.Set();
+                                    }
+                                    PostHealthScanStatus(status_Error, 100);
+                                    break;
+                            }
                         }
-                    }
-                    else
-                    {
-                        // Otherwise the value is an integer percentage; values outside 0 to 100
-                        // are ignored, and a non-integer value throws and is only logged.
-                        int progress = (int)key.GetValue(_progressRegName, 0);
-                        if (0 <= progress && progress <= 100)
+                        else
                         {
-                            PostHealthScanStatus(status_InProgress, progress);
+                            // Otherwise the value is an integer percentage; values outside 0 to 100
+                            // are ignored, and a non-integer value throws and is only logged.
+                            int progress = (int)key.GetValue(_progressRegName, 0);
+                            if (0 <= progress && progress <= 100)
+                            {
+                                PostHealthScanStatus(status_InProgress, progress);
+                            }
                         }
                     }
                 }
@@ -238,14 +245,14 @@ namespace RENROTOR.FullHealthScan
         }
 
         /// <summary>
-        /// Estimated progress: 20 ticks across the timeout, 5% each. Integer division means a 300 s
-        /// timeout gives 15000 ms, while a timeout under 20 s gives 0 ms.
+        /// Estimated progress: 20 ticks across the timeout, 5% each; a 300 s timeout gives
+        /// 15000 ms and a 10 s one 500 ms.
         /// </summary>
         protected bool StartEstimateProgressMonitor()
         {
             try
             {
-                int interval = CommandLineParser.Timeout / 20 * 1000;
+                int interval = CommandLineParser.Timeout * 1000 / 20;
                 // A due time of 0 makes the first tick post 0% right away.
                 _progressTimer = new Timer(progressTimerMethod, null, 0, interval);
 
@@ -263,7 +270,7 @@ namespace RENROTOR.FullHealthScan
 
         protected void StopEstimateProgressMonitor()
         {
-            _progressTimer.Dispose();
+            _progressTimer?.Dispose();
         }
 
         private void progressTimerMethod(Object o)

@@ -85,21 +85,23 @@ namespace RENROTOR.Utils
         /// </summary>
         internal static bool DORDALIODesktopIsInstalled()
         {
-            RegistryKey installerRegKey = Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"MellaDor\HPActiveSupport");
-            if (installerRegKey == null)
+            using (RegistryKey installerRegKey = Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"MellaDor\HPActiveSupport"))
             {
-                return false;
-            }
-            string ver = (string)installerRegKey.GetValue("Version", string.Empty);
-            string path = (string)installerRegKey.GetValue("Path", string.Empty);
-
-            if (!String.IsNullOrEmpty(path))
-            {
-                if (File.Exists(Path.Combine(path, "HPSF.exe")))
+                if (installerRegKey == null)
                 {
-                    if (!String.IsNullOrEmpty(ver))
+                    return false;
+                }
+                string ver = (string)installerRegKey.GetValue("Version", string.Empty);
+                string path = (string)installerRegKey.GetValue("Path", string.Empty);
+
+                if (!String.IsNullOrEmpty(path))
+                {
+                    if (File.Exists(Path.Combine(path, "HPSF.exe")))
                     {
-                        return true;
+                        if (!String.IsNullOrEmpty(ver))
+                        {
+                            return true;
+                        }
                     }
                 }
             }

@@ -431,19 +431,23 @@ namespace RENROTOR.Utils
             {
                 // This path is built separately from CommonUtils.LocalDevicesRegPath, so the two
                 // must point at the same key for the counter to be read back.
-                RegistryKey parentKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + CommonUtils.Set64BitPath() + "HP\\HPActiveSupport\\Devices");
-                if (parentKey == null)
-                        return 0;
-                // An empty serial opens the devices key itself, which holds the host PC values.
-                RegistryKey deviceKey = parentKey.OpenSubKey(serialNumber);
-                if (deviceKey == null)
-                    return 0;
+                using (RegistryKey parentKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + CommonUtils.Set64BitPath() + "HP\\HPActiveSupport\\Devices"))
+                {
+                    if (parentKey == null)
+                            return 0;
+                    // An empty serial opens the devices key itself, which holds the host PC values.
+                    using (RegistryKey deviceKey = parentKey.OpenSubKey(serialNumber))
+                    {
+                        if (deviceKey == null)
+                            return 0;
 
-                string pidsRetry = (string)deviceKey.GetValue("PIDSRetry", string.Empty);
-                if (string.IsNullOrEmpty(pidsRetry))
-                    return 0;
+                        string pidsRetry = (string)deviceKey.GetValue("PIDSRetry", string.Empty);
+                        if (string.IsNullOrEmpty(pidsRetry))
+                            return 0;
 
-                return Convert.ToInt32(pidsRetry);
+                        return Convert.ToInt32(pidsRetry);
+                    }
+                }
             }
             catch (Exception)
             {
@@ -465,11 +469,14 @@ namespace RENROTOR.Utils
                     string regFullPath = _HKLMRootPath + CommonUtils.LocalDevicesRegPath + "\\" + serialNumber; 
 
                     //Check if the device registry path already exist or has to be created
-                    if (Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath + "\\" + serialNumber) == null)
+                    using (RegistryKey deviceKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath + "\\" + serialNumber))
                     {
-                        //Create the registry path
-                        if (await WindowsRegistryHelper.WriteRegistryKeyAsync(regFullPath) == false)
-                            throw new Exception("Failed to create registry key");
+                        if (deviceKey == null)
+                        {
+                            //Create the registry path
+                            if (await WindowsRegistryHelper.WriteRegistryKeyAsync(regFullPath) == false)
+                                throw new Exception("Failed to create registry key");
+                        }
                     }
 
 
@@ -510,15 +517,17 @@ namespace RENROTOR.Utils
         {
             try
             {
-                RegistryKey devicesRegKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath);
-                if (devicesRegKey == null)
-                    return;
-                string[] allSubKeys = devicesRegKey.GetSubKeyNames();
-                if (allSubKeys == null || allSubKeys.Length == 0)
-                    return;
-                foreach (string subKey in allSubKeys)
+                using (RegistryKey devicesRegKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath))
                 {
-                    SaveStringToHKLM(subKey, "Active", "False");
+                    if (devicesRegKey == null)
+                        return;
+                    string[] allSubKeys = devicesRegKey.GetSubKeyNames();
+                    if (allSubKeys == null || allSubKeys.Length == 0)
+                        return;
+                    foreach (string subKey in allSubKeys)
+                    {
+                        SaveStringToHKLM(subKey, "Active", "False");
+                    }
                 }
 
             }

@@ -49,29 +49,33 @@ namespace RENROTOR.Utils
             }
             // The printer name is joined into the registry path as it stands. If the key is
             // missing, this rule is skipped and the next one is tried.
-            RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\" + defaultPrinterName + "\\PrinterDriverData");
-            if (registryKey != null)
+            using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\" + defaultPrinterName + "\\PrinterDriverData"))
             {
-                string str2 = (string)registryKey.GetValue("HPEWSIPAddress");
-                if (!string.IsNullOrEmpty(str2))
+                if (registryKey != null)
                 {
-                    for (int index = 0; index < detectionObjectsList.Count; ++index)
+                    string str2 = (string)registryKey.GetValue("HPEWSIPAddress");
+                    if (!string.IsNullOrEmpty(str2))
                     {
-                        if (str2.Contains(detectionObjectsList[index].Ipv4Address))
+                        for (int index = 0; index < detectionObjectsList.Count; ++index)
                         {
-                            if (DebugLog.IsDebug)
-                                DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare IP in HPEWSIPAddress, set IsDefault to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
-                            detectionObjectsList[index].IsDefault = "true";
-                            return detectionObjectsList;
-                        }
-                        // This reads HostName from deviceList, which is the same list object as
-                        // detectionObjectsList.
-                        if (!string.IsNullOrEmpty(deviceList[index].HostName) && str2.ToLowerInvariant().Contains(deviceList[index].HostName.ToLowerInvariant()))
-                        {
-                            if (DebugLog.IsDebug)
-                                DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare IP in HPEWSIPAddress, set IsDefault to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
-                            detectionObjectsList[index].IsDefault = "true";
-                            return detectionObjectsList;
+                            // The address must stand whole in the value, so "10.0.0.1" doesn't match
+                            // "10.0.0.15", and a device without one is skipped.
+                            if (!string.IsNullOrEmpty(detectionObjectsList[index].Ipv4Address) && Regex.IsMatch(str2, "(?<![\\d.])" + Regex.Escape(detectionObjectsList[index].Ipv4Address) + "(?![\\d.])"))
+                            {
+                                if (DebugLog.IsDebug)
+                                    DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare IP in HPEWSIPAddress, set IsDefault to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
+                                detectionObjectsList[index].IsDefault = "true";
+                                return detectionObjectsList;
+                            }
+                            // This reads HostName from deviceList, which is the same list object as
+                            // detectionObjectsList.
+                            if (!string.IsNullOrEmpty(deviceList[index].HostName) && str2.ToLowerInvariant().Contains(deviceList[index].HostName.ToLowerInvariant()))
+                            {
+                                if (DebugLog.IsDebug)
+                                    DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare IP in HPEWSIPAddress, set IsDefault to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
+                                detectionObjectsList[index].IsDefault = "true";
+                                return detectionObjectsList;
+                            }
                         }
                     }
                 }
@@ -203,19 +207,21 @@ namespace RENROTOR.Utils
             {
                 // Looks under the Standard TCP/IP Port monitor first, then under the HP Standard
                 // TCP/IP Port monitor.
-                RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Standard TCP/IP Port\\Ports\\" + defaultPrinterPort) ?? Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\HP Standard TCP/IP Port\\Ports\\" + defaultPrinterPort);
-                if (registryKey == null)
-                    return null;
-                HardAddressInfo hardAddressInfo = new HardAddressInfo();
-                // Either value may be null if it isn't set. Callers check each one with
-                // IsNullOrEmpty.
-                hardAddressInfo.IPAddress = (string)registryKey.GetValue("IPAddress");
-                hardAddressInfo.HostName = (string)registryKey.GetValue("HostName");
-                if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage("DeviceDetectionProxy - GetDefaultPrinterAddressAsync() - IPAddress : " + hardAddressInfo.IPAddress, DebugLog.IndentType.None);
-                if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage("DeviceDetectionProxy - GetDefaultPrinterAddressAsync() - HostName : " + hardAddressInfo.HostName, DebugLog.IndentType.None);
-                return hardAddressInfo;
+                using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Standard TCP/IP Port\\Ports\\" + defaultPrinterPort) ?? Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\HP Standard TCP/IP Port\\Ports\\" + defaultPrinterPort))
+                {
+                    if (registryKey == null)
+                        return null;
+                    HardAddressInfo hardAddressInfo = new HardAddressInfo();
+                    // Either value may be null if it isn't set. Callers check each one with
+                    // IsNullOrEmpty.
+                    hardAddressInfo.IPAddress = (string)registryKey.GetValue("IPAddress");
+                    hardAddressInfo.HostName = (string)registryKey.GetValue("HostName");
+                    if (DebugLog.IsDebug)
+                        DebugLog.LogDebugMessage("DeviceDetectionProxy - GetDefaultPrinterAddressAsync() - IPAddress : " + hardAddressInfo.IPAddress, DebugLog.IndentType.None);
+                    if (DebugLog.IsDebug)
+                        DebugLog.LogDebugMessage("DeviceDetectionProxy - GetDefaultPrinterAddressAsync() - HostName : " + hardAddressInfo.HostName, DebugLog.IndentType.None);
+                    return hardAddressInfo;
+                }
             }
             catch (Exception ex)
             {
@@ -231,8 +237,8 @@ namespace RENROTOR.Utils
             // Escapes backslashes and quotes so the name can sit inside a WQL string literal.
             string escapedName = (defaultPrinterName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
             // The leading % makes LIKE match any printer whose name ends with the given name, such
-            // as a name with a server prefix. When there are several matches, the last port read
-            // is kept.
+            // as a name with a server prefix. The printer of exactly that name wins; when none
+            // is, the last port read is kept.
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(string.Format("SELECT * from Win32_Printer WHERE Name LIKE '%{0}'", escapedName)))
             {
                 using (ManagementObjectCollection objectCollection = searcher.Get())
@@ -240,7 +246,11 @@ namespace RENROTOR.Utils
                     try
                     {
                         foreach (ManagementBaseObject instance in objectCollection)
+                        {
                             str = ((ManagementObject)instance)["PortName"].ToString();
+                            if (string.Compare(instance["Name"]?.ToString(), defaultPrinterName, true) == 0)
+                                break;
+                        }
                     }
                     catch (ManagementException ex)
                     {
@@ -259,9 +269,11 @@ namespace RENROTOR.Utils
                 string s = string.Empty;
                 // The per-user Device value has the form "name,driver,port". Only the part before
                 // the first comma is the printer name.
-                RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows");
-                if (registryKey != null)
-                    s = (string)registryKey.GetValue("Device");
+                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows"))
+                {
+                    if (registryKey != null)
+                        s = (string)registryKey.GetValue("Device");
+                }
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("DeviceDetectionProxy - GetDefaultPrinterName() - Device: " + s, DebugLog.IndentType.None);
                 if (!string.IsNullOrEmpty(s))

@@ -195,9 +195,11 @@ namespace RENROTOR.Utils
             {
                 // A remote device counts as active if the local key with the same id says
                 // Active=True.
-                RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath + str1);
-                if (registryKey != null && string.Compare((string)registryKey.GetValue("Active", (object)"False"), "True", true) == 0)
-                    str2 = "True";
+                using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath + str1))
+                {
+                    if (registryKey != null && string.Compare((string)registryKey.GetValue("Active", (object)"False"), "True", true) == 0)
+                        str2 = "True";
+                }
             }
             else if (flag1)
                 str2 = "True";

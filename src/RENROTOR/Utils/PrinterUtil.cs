@@ -196,7 +196,7 @@ namespace RENROTOR.Utils
                             // The dictionary key is the lower-cased string without the serial. The
                             // serial is appended only to the string passed to the product
                             // instance.
-                            productInstanceDict.Add(printerIdString.ToLower(), printer.SerialNumber);
+                            productInstanceDict[printerIdString.ToLower()] = printer.SerialNumber;
                             var productInstance = DynamicInvoke.Invoke(productInstanceLib, productInstanceClz, null, printerIdString + "&SerialNumber=" + printer.SerialNumber);
                             // The array was sized to printers.Count, so i gives exactly one slot
                             // per printer, in list order.
@@ -255,106 +255,114 @@ namespace RENROTOR.Utils
         /// <returns>Device list.</returns>
         private static List<PrinterInfo> GetProductList()
         {
-            RegistryKey LocalDevicesKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath);
-            if (LocalDevicesKey == null)
+            using (RegistryKey LocalDevicesKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath))
             {
-                // There are no devices detected.
-                return null;
-            }
-
-            // Get all of the locally attached devices
-            String[] subKeyNames = LocalDevicesKey.GetSubKeyNames();
-            if (subKeyNames != null && subKeyNames.Length > 0)
-            {
-                List<PrinterInfo> printerInfos = new List<PrinterInfo>();
-
-                foreach (String SerialNumber in subKeyNames)
+                if (LocalDevicesKey == null)
                 {
-                    RegistryKey DevicesSubKey = LocalDevicesKey.OpenSubKey(SerialNumber);
-                    if (!DeviceDetection.DeviceIsRemoved(DevicesSubKey, false))
-                    {
-                        PrinterInfo printer = new PrinterInfo();
-
-                        printer.IpAddress = (string)DevicesSubKey.GetValue("Location", "");
-                        printer.ProductLineCode = (string)DevicesSubKey.GetValue("ProductLineCode", "");
-                        printer.ProductName = (string)DevicesSubKey.GetValue("ProductName", "");
-                        printer.ProductNumber = (string)DevicesSubKey.GetValue("ProductNumber", "");
-                        printer.SerialNumber = SerialNumber;
-                        printer.DeviceType = (string)DevicesSubKey.GetValue("DeviceType", "");
-
-                        printer.IsRemote = false;
-
-                        if (!string.IsNullOrEmpty(printer.ProductNumber))
-                        {
-                            // Everything from the first '#' is dropped, so "ABC12#XYZ" becomes
-                            // "ABC12". Because the test is index > 0, a value starting with '#' is
-                            // left unchanged.
-                            int index = printer.ProductNumber.IndexOf("#");
-                            if (index > 0)
-                            {
-                                printer.ProductNumber = printer.ProductNumber.Substring(0, index);
-                            }
-                        }
-
-                        printerInfos.Add(printer);
-                    }
+                    // There are no devices detected.
+                    return null;
                 }
 
-                return printerInfos;
+                // Get all of the locally attached devices
+                String[] subKeyNames = LocalDevicesKey.GetSubKeyNames();
+                if (subKeyNames != null && subKeyNames.Length > 0)
+                {
+                    List<PrinterInfo> printerInfos = new List<PrinterInfo>();
+
+                    foreach (String SerialNumber in subKeyNames)
+                    {
+                        using (RegistryKey DevicesSubKey = LocalDevicesKey.OpenSubKey(SerialNumber))
+                        {
+                            if (!DeviceDetection.DeviceIsRemoved(DevicesSubKey, false))
+                            {
+                                PrinterInfo printer = new PrinterInfo();
+
+                                printer.IpAddress = (string)DevicesSubKey.GetValue("Location", "");
+                                printer.ProductLineCode = (string)DevicesSubKey.GetValue("ProductLineCode", "");
+                                printer.ProductName = (string)DevicesSubKey.GetValue("ProductName", "");
+                                printer.ProductNumber = (string)DevicesSubKey.GetValue("ProductNumber", "");
+                                printer.SerialNumber = SerialNumber;
+                                printer.DeviceType = (string)DevicesSubKey.GetValue("DeviceType", "");
+
+                                printer.IsRemote = false;
+
+                                if (!string.IsNullOrEmpty(printer.ProductNumber))
+                                {
+                                    // Everything from the first '#' is dropped, so "ABC12#XYZ" becomes
+                                    // "ABC12". Because the test is index > 0, a value starting with '#' is
+                                    // left unchanged.
+                                    int index = printer.ProductNumber.IndexOf("#");
+                                    if (index > 0)
+                                    {
+                                        printer.ProductNumber = printer.ProductNumber.Substring(0, index);
+                                    }
+                                }
+
+                                printerInfos.Add(printer);
+                            }
+                        }
+                    }
+
+                    return printerInfos;
+                }
+                return null;
             }
-            return null;
         }
 
         private static List<PrinterInfo> GetRemoteProductList()
         {
-            RegistryKey remoteDevicesKey = Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath);
-            if (remoteDevicesKey == null)
+            using (RegistryKey remoteDevicesKey = Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath))
             {
-                return null;
-            }
-
-            string[] subKeyNames = remoteDevicesKey.GetSubKeyNames();
-            if (subKeyNames != null && subKeyNames.Length > 0)
-            {
-                List<PrinterInfo> printerInfos = new List<PrinterInfo>();
-
-                foreach (String SerialNumber in subKeyNames)
+                if (remoteDevicesKey == null)
                 {
-                    RegistryKey DevicesSubKey = remoteDevicesKey.OpenSubKey(SerialNumber);
-                    // The remote list reads from the current user's hive, whereas local devices
-                    // come from the local machine hive. The second argument to DeviceIsRemoved
-                    // tells it which kind this is.
-                    if (!DeviceDetection.DeviceIsRemoved(DevicesSubKey, true))
-                    {
-                        PrinterInfo printer = new PrinterInfo();
-
-                        printer.IpAddress = (string)DevicesSubKey.GetValue("Location", "");
-                        printer.ProductLineCode = (string)DevicesSubKey.GetValue("ProductLineCode", "");
-                        printer.ProductName = (string)DevicesSubKey.GetValue("ProductName", "");
-                        printer.ProductNumber = (string)DevicesSubKey.GetValue("ProductNumber", "");
-                        printer.SerialNumber = SerialNumber;
-                        printer.DeviceType = (string)DevicesSubKey.GetValue("DeviceType", "");
-
-                        printer.IsRemote = true;
-
-                        if (!string.IsNullOrEmpty(printer.ProductNumber))
-                        {
-                            // Same trimming as for local devices: "ABC12#XYZ" becomes "ABC12".
-                            int index = printer.ProductNumber.IndexOf("#");
-                            if (index > 0)
-                            {
-                                printer.ProductNumber = printer.ProductNumber.Substring(0, index);
-                            }
-                        }
-
-                        printerInfos.Add(printer);
-                    }
+                    return null;
                 }
 
-                return printerInfos;
-            }
+                string[] subKeyNames = remoteDevicesKey.GetSubKeyNames();
+                if (subKeyNames != null && subKeyNames.Length > 0)
+                {
+                    List<PrinterInfo> printerInfos = new List<PrinterInfo>();
 
-            return null;
+                    foreach (String SerialNumber in subKeyNames)
+                    {
+                        using (RegistryKey DevicesSubKey = remoteDevicesKey.OpenSubKey(SerialNumber))
+                        {
+                            // The remote list reads from the current user's hive, whereas local devices
+                            // come from the local machine hive. The second argument to DeviceIsRemoved
+                            // tells it which kind this is.
+                            if (!DeviceDetection.DeviceIsRemoved(DevicesSubKey, true))
+                            {
+                                PrinterInfo printer = new PrinterInfo();
+
+                                printer.IpAddress = (string)DevicesSubKey.GetValue("Location", "");
+                                printer.ProductLineCode = (string)DevicesSubKey.GetValue("ProductLineCode", "");
+                                printer.ProductName = (string)DevicesSubKey.GetValue("ProductName", "");
+                                printer.ProductNumber = (string)DevicesSubKey.GetValue("ProductNumber", "");
+                                printer.SerialNumber = SerialNumber;
+                                printer.DeviceType = (string)DevicesSubKey.GetValue("DeviceType", "");
+
+                                printer.IsRemote = true;
+
+                                if (!string.IsNullOrEmpty(printer.ProductNumber))
+                                {
+                                    // Same trimming as for local devices: "ABC12#XYZ" becomes "ABC12".
+                                    int index = printer.ProductNumber.IndexOf("#");
+                                    if (index > 0)
+                                    {
+                                        printer.ProductNumber = printer.ProductNumber.Substring(0, index);
+                                    }
+                                }
+
+                                printerInfos.Add(printer);
+                            }
+                        }
+                    }
+
+                    return printerInfos;
+                }
+
+                return null;
+            }
         }
 
         /// <summary>
@@ -384,7 +392,10 @@ namespace RENROTOR.Utils
                         {
                             // The value name is type_label and the data is state:level. For
                             // example, label K, state "ok" and level "45" store ink_K = "ok:45".
-                            Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + serialNumber, true).SetValue(type + "_" + ink.Cartridge.N, ink.Cartridge.S + ":" + ink.Cartridge.L);
+                            using (RegistryKey deviceKey = Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + serialNumber, true))
+                            {
+                                deviceKey.SetValue(type + "_" + ink.Cartridge.N, ink.Cartridge.S + ":" + ink.Cartridge.L);
+                            }
                         }
                         else
                         {
@@ -718,7 +729,10 @@ namespace RENROTOR.Utils
 
                         if (isRemote)
                         {
-                            Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + serialNumber, true).SetValue("pCount", paperCount);
+                            using (RegistryKey deviceKey = Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + serialNumber, true))
+                            {
+                                deviceKey.SetValue("pCount", paperCount);
+                            }
                         }
                         else
                         {
@@ -851,7 +865,7 @@ namespace RENROTOR.Utils
                     {
                         // StartsWith("ink") covers both "ink" and "inkcartridge". Toner nodes
                         // never affect the flag.
-                        if (node.SelectSingleNode("dd:ConsumableTypeEnum", nsmgr).InnerText.ToLower().StartsWith("ink"))
+                        if (node.SelectSingleNode("dd:ConsumableTypeEnum", nsmgr)?.InnerText.ToLower().StartsWith("ink") == true)
                         {
                             XmlNode infoNode = node.SelectSingleNode("dd:ConsumableLifeState/dd:IsSubscription", nsmgr);
                             if (infoNode != null)
@@ -876,7 +890,10 @@ namespace RENROTOR.Utils
                     {
                         if (isRemote)
                         {
-                            Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + serialNumber, true).SetValue("Masl", isMasl);
+                            using (RegistryKey deviceKey = Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath + serialNumber, true))
+                            {
+                                deviceKey.SetValue("Masl", isMasl);
+                            }
                         }
                         else
                         {

@@ -19,11 +19,14 @@ namespace RENROTOR.Utils
                    string deviceRegPath = "HKEY_LOCAL_MACHINE" + "\\" + CommonUtils.LocalDevicesRegPath + "\\" + serinalNumber;
 
                    //Check if the device registry path already exist or has to be created
-                   if (Microsoft.Win32.Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath) == null)
+                   using (Microsoft.Win32.RegistryKey devicesKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath))
                    {
-                   //Create the registry path
-                   if (await WindowsRegistryHelper.WriteRegistryKeyAsync(deviceRegPath) == false)
-                       throw new Exception("Failed to create registry key");
+                       if (devicesKey == null)
+                       {
+                       //Create the registry path
+                       if (await WindowsRegistryHelper.WriteRegistryKeyAsync(deviceRegPath) == false)
+                           throw new Exception("Failed to create registry key");
+                       }
                    }
 
 

@@ -179,10 +179,8 @@ namespace RENROTOR.Utils
             if(isExecutable && String.IsNullOrEmpty(this.Path))
             {
                 string executable = this.GetExecutableName(this.command);
-                // ProgramFilesPath has no trailing separator, so it joins straight to "HP\...".
-                // With "C:\Program Files (x86)" this gives "C:\Program Files (x86)HP\...". Keep
-                // this in mind before changing either side.
-                string path = CommonUtils.ProgramFilesPath + @"HP\HP Support Framework\Resources\" + executable;
+                // ProgramFilesPath has no trailing separator, so the path adds its own.
+                string path = CommonUtils.ProgramFilesPath + @"\HP\HP Support Framework\Resources\" + executable;
 
                 bool isForceCheckingExe = true;
 
@@ -264,13 +262,15 @@ namespace RENROTOR.Utils
         /// </summary>
         private bool IsWinDiagInstalled()
         {
-            RegistryKey dordalioKey = Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + @"HP\HPActiveSupport");
-            if (dordalioKey != null)
+            using (RegistryKey dordalioKey = Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + @"HP\HPActiveSupport"))
             {
-                string value = (string)dordalioKey.GetValue("IsWindiagExist", string.Empty);
-                if (String.Compare(value, "true", true) == 0)
+                if (dordalioKey != null)
                 {
-                    return true;
+                    string value = (string)dordalioKey.GetValue("IsWindiagExist", string.Empty);
+                    if (String.Compare(value, "true", true) == 0)
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
@@ -296,6 +296,9 @@ namespace RENROTOR.Utils
                 ref uint lpcbData
                 );
 
+        [DllImport("Advapi32.dll", SetLastError = true)]
+        private static extern int RegCloseKey(IntPtr hKey);
+
         private static int ERROR_SUCCESS = 0;
 
         private bool? _isConfigInTestMode = null;
@@ -316,10 +319,12 @@ namespace RENROTOR.Utils
 
                 try
                 {
-                    RegistryKey testRegKey = Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + @"MellaDor\DORDALIOTest");
-                    if (testRegKey != null)
+                    using (RegistryKey testRegKey = Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtils.Set64BitPath() + @"MellaDor\DORDALIOTest"))
                     {
-                        isTestMode = String.Compare((string)testRegKey.GetValue("ConfigResourceOverride", "false"), "true", true) == 0;
+                        if (testRegKey != null)
+                        {
+                            isTestMode = String.Compare((string)testRegKey.GetValue("ConfigResourceOverride", "false"), "true", true) == 0;
+                        }
                     }
                 }
                 catch { }
@@ -341,13 +346,15 @@ namespace RENROTOR.Utils
             }
 
             string path = CommonUtils.LocalDevicesRegPath + serialNumber;
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(path);
-            if (key != null)
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
             {
-                string type = (string)key.GetValue("ProductType", "");
-                if (new List<String>(){"2", "3", "4", "5"}.Contains(type)) //in build case, except 1-self support, others types are 2-B2B, 3-Custom, 4-IW, 5-vPro
+                if (key != null)
                 {
-                    return true;
+                    string type = (string)key.GetValue("ProductType", "");
+                    if (new List<String>(){"2", "3", "4", "5"}.Contains(type)) //in build case, except 1-self support, others types are 2-B2B, 3-Custom, 4-IW, 5-vPro
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
@@ -582,6 +589,10 @@ namespace RENROTOR.Utils
             {
                 bRet = false;
             }
+            else
+            {
+                RegCloseKey(hKeyResult);
+            }
 
             if (minus)
             {
@@ -636,6 +647,7 @@ namespace RENROTOR.Utils
                 uint type = 0;
                 uint nbytes = 1024;
                 int rt = RegQueryValueEx(hKeyResult, valName, 0, out type, valForBuilder, ref nbytes);
+                RegCloseKey(hKeyResult);
                 if (rt == ERROR_SUCCESS)
                 {
                     bool ret = false;
@@ -709,6 +721,7 @@ namespace RENROTOR.Utils
                 uint type = 0;
                 uint nbytes = 1024;
                 int rt = RegQueryValueEx(hKeyResult, valName, 0, out type, valForBuilder, ref nbytes);
+                RegCloseKey(hKeyResult);
                 bool ret = false;
                 if (rt == ERROR_SUCCESS)
                 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Web;
 using HP.SUDFClient;
 using HP.SUDFClient.Model;
 using IXVEVO.SupportFramework.Common.Utilities;
@@ -18,7 +19,7 @@ namespace RENROTOR.Utils
         ScanManager _scanManager;
         AutoResetEvent _scanCompletedEvent;
         string _scanStatus;
-        bool _scanCompleted;
+        volatile bool _scanCompleted;
         string _updatesList = "[]";
 
         public UpdatesUtil()
@@ -33,8 +34,6 @@ namespace RENROTOR.Utils
             if (DebugLog.IsDebug)
                 DebugLog.LogDebugMessage("UpdatesUtil - _scanManager_RunCompleted() - ENTRY");
 
-            // Set before the event so a waiter woken by it always sees completion.
-            _scanCompleted = true;
             if (e.ScanResult != null && e.ScanResult.Count > 0)
             {
                 StringBuilder sb = new StringBuilder();
@@ -59,9 +58,9 @@ namespace RENROTOR.Utils
                             break;
                     }
 
-                    // Values are inserted without JSON escaping, so a quote or backslash in a
-                    // title or URL breaks the array.
-                    sb.Append("{" + string.Format("\"SpName\": \"{0}\", \"Title\": \"{1}\", \"Url\": \"{2}\", \"Severity\": \"{3}\"", result.Code, result.Title, result.Location, severity) + "},");
+                    // Values are escaped as JSON strings, so a quote or backslash in a title or
+                    // URL keeps the array whole.
+                    sb.Append("{" + string.Format("\"SpName\": \"{0}\", \"Title\": \"{1}\", \"Url\": \"{2}\", \"Severity\": \"{3}\"", HttpUtility.JavaScriptStringEncode(result.Code), HttpUtility.JavaScriptStringEncode(result.Title), HttpUtility.JavaScriptStringEncode(result.Location), severity) + "},");
                 }
                 // remove the last ',' to make a good array.
                 sb.Remove(sb.Length - 1, 1);
@@ -100,6 +99,9 @@ namespace RENROTOR.Utils
                         DebugLog.LogDebugMessage("UpdatesUtil - _scanManager_RunCompleted() - Can't get any updates. Since error is not null, for Non-HP PC, set UpdatesScan status to NonHP.");
                 }
             }
+            // Set after the list and status, and before the event, so a waiter that sees
+            // completion, woken or timed out, also sees them.
+            _scanCompleted = true;
             // AutoResetEvent releases only one waiter; a second GetUpdatesList call waits the full
             // timeout before reading the flag.
             _scanCompletedEvent.Set();

@@ -69,15 +69,17 @@ namespace RENROTOR.Utils
             try
             {
                 // The path is concatenated directly, so WarrantyRegPath must end with a backslash.
-                RegistryKey warrantyRegKey = Registry.LocalMachine.OpenSubKey(CommonUtils.WarrantyRegPath + serialNumber);
-                if (warrantyRegKey == null)
-                    return;
+                using (RegistryKey warrantyRegKey = Registry.LocalMachine.OpenSubKey(CommonUtils.WarrantyRegPath + serialNumber))
+                {
+                    if (warrantyRegKey == null)
+                        return;
 
-                // The cast throws if a value is stored as a non-string type; the catch then leaves
-                // the remaining fields unset.
-                _WSD = (string)warrantyRegKey.GetValue("WSD", null);
-                _WED = (string)warrantyRegKey.GetValue("WED", null);
-                _CED = (string)warrantyRegKey.GetValue("CED", null);
+                    // The cast throws if a value is stored as a non-string type; the catch then leaves
+                    // the remaining fields unset.
+                    _WSD = (string)warrantyRegKey.GetValue("WSD", null);
+                    _WED = (string)warrantyRegKey.GetValue("WED", null);
+                    _CED = (string)warrantyRegKey.GetValue("CED", null);
+                }
             }
             catch (Exception ex)
             {

@@ -16,9 +16,9 @@ namespace IXVEVO.SupportFramework.Service.Utilities
     {
         private const string RegionName = "us-west-2";
         private const string ServiceName = "apigateway";
-        private const string ContentType = "application/json";
+        private const string ContentType = "application/json; charset=utf-8";
         private const string Algorithm = "AWS4-HMAC-SHA256";
-        private const string SignedHeaders = "content-type;host;x-amz-date;x-api-key";
+        private const string SignedHeaders = "content-length;content-type;host;x-amz-date;x-api-key";
 
         private static string ContentLength;
 
@@ -72,14 +72,14 @@ namespace IXVEVO.SupportFramework.Service.Utilities
             {
                 string hashedRequestPayload = CreateRequestPayload(requestData);
                 // Kept in a static field so that Sign can read it. Concurrent calls share this
-                // field.
-                ContentLength = requestData.Length.ToString();
+                // field. It is the UTF-8 byte count, as sent.
+                ContentLength = Encoding.UTF8.GetByteCount(requestData).ToString();
                 // Basic ISO 8601 form required by the signature scheme, for example
-                // 20240131T235959Z. Sign takes its own clock reading, so the two values can differ
-                // across a second boundary.
-                var timestamp = DateTime.UtcNow.ToString("yyyyMMddTHHmmss") + "Z";
+                // 20240131T235959Z. Sign takes the same clock reading, so it signs the time sent.
+                DateTime now = DateTime.UtcNow;
+                var timestamp = now.ToString("yyyyMMddTHHmmss") + "Z";
                 var requestURL = "https://" + WebHost + "/" + apiName;
-                var authorization = Sign(hashedRequestPayload, "POST", apiName, "", WebHost);
+                var authorization = Sign(hashedRequestPayload, "POST", apiName, "", WebHost, now);
                 HttpWebRequest webrequest = WebRequest.Create(requestURL) as HttpWebRequest;
                 // The check is attached to this request only, so other requests in the process
                 // keep their own validation.
@@ -223,11 +223,10 @@ namespace IXVEVO.SupportFramework.Service.Utilities
         /// Builds an AWS Signature Version 4 style Authorization value. Returns null on failure,
         /// and Headers.Add then throws in the caller.
         /// </summary>
-        private static string Sign(string hashedRequestPayload, string requestMethod, string apiName, string canonicalQueryString, string Host)
+        private static string Sign(string hashedRequestPayload, string requestMethod, string apiName, string canonicalQueryString, string Host, DateTime now)
         {
             try
             {
-                DateTime now = DateTime.UtcNow;
                 string AWSSecretKey = "";
                 string dateStamp = now.ToString("yyyyMMdd");
                 string timeStamp = now.ToString("yyyyMMddTHHmmss") + "Z";
