@@ -21,17 +21,17 @@ namespace RENROTOR.Utils
         {
             if (DebugLog.IsDebug)
                 DebugLog.LogDebugMessage("DeviceDetection - StartDeviceDetection() - ENTRY", DebugLog.IndentType.None);
-            int timeout1 = timeout;
+            int detectionTimeout = timeout;
             // Timeouts outside 20..120 are replaced by 30. For example, 10 becomes 30 and 60 stays
             // 60.
             if (timeout < 20 || 120 < timeout)
-                timeout1 = 30;
+                detectionTimeout = 30;
             // When IsRENROTOR9 is true, no scan is started, but "OK" is still returned.
             if (!CommonUtils.IsRENROTOR9)
             {
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("DeviceDetection - StartDeviceDetection() - Do SSF device detection.", DebugLog.IndentType.None);
-                DeviceDetectionSSF(timeout1);
+                DeviceDetectionSSF(detectionTimeout);
             }
             return "OK";
         }
@@ -45,27 +45,23 @@ namespace RENROTOR.Utils
             string typeName = "HP.SupportFramework.ServiceManager.Interfaces.ServiceInterface";
             // Fetches the service singleton by reflection. It becomes the target instance for the
             // later calls.
-            object item = DynamicInvoke.Invoke(assemblyName, typeName, "Instance", (object[])null, (object)null, false, false);
-            object obj = DynamicInvoke.Invoke(assemblyName, typeName, "StartDeviceDetections", new object[2]
-            {
-        (object) timeout,
-        (object) "0"
-            }, item, true, false);
+            object serviceInterface = DynamicInvoke.Invoke(assemblyName, typeName, "Instance", null, null, false, false);
+            object result = DynamicInvoke.Invoke(assemblyName, typeName, "StartDeviceDetections", new object[] { timeout, "0" }, serviceInterface, true, false);
             if (DebugLog.IsDebug)
-                DebugLog.LogDebugMessage("DeviceDetection - DeviceDetectionSSF() - StartDeviceDetections return: " + obj.ToString(), DebugLog.IndentType.None);
+                DebugLog.LogDebugMessage("DeviceDetection - DeviceDetectionSSF() - StartDeviceDetections return: " + result.ToString(), DebugLog.IndentType.None);
             try
             {
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("DeviceDetection - DeviceDetectionSSF() - Set DevicesScanned to current date", DebugLog.IndentType.None);
                 // Records the scan date as yyyyMMdd with the invariant culture, so the stored
                 // string doesn't depend on the user's locale.
-                DynamicInvoke.Invoke(assemblyName, typeName, "AddOrModifyDeviceProperty", new object[4]
+                DynamicInvoke.Invoke(assemblyName, typeName, "AddOrModifyDeviceProperty", new object[]
                 {
-           (object) "",
-           (object) "DevicesScanned",
-           (object) DateTime.Now.ToString("yyyyMMdd", (IFormatProvider) CultureInfo.InvariantCulture),
-           (object) RegistryValueKind.String
-                }, item, true, false);
+                    "",
+                    "DevicesScanned",
+                    DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture),
+                    RegistryValueKind.String
+                }, serviceInterface, true, false);
             }
             catch (Exception ex)
             {
@@ -82,68 +78,67 @@ namespace RENROTOR.Utils
         /// </summary>
         public string GetDevicesList(IAvailableDiagsUtil diagsUtil)
         {
-            string empty1 = string.Empty;
-            string str1 = string.Empty;
-            string str2 = string.Empty;
+            string remoteDevices = string.Empty;
+            string localDevices = string.Empty;
             int deviceCounter = 1;
-            List<string> stringList = new List<string>();
+            List<string> listedSubKeyNames = new List<string>();
             try
             {
-                using (RegistryKey registryKey1 = Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath))
+                using (RegistryKey remoteDevicesKey = Registry.CurrentUser.OpenSubKey(CommonUtils.RemoteDevicesRegPath))
                 {
-                    if (registryKey1 != null)
+                    if (remoteDevicesKey != null)
                     {
-                        foreach (string subKeyName in registryKey1.GetSubKeyNames())
+                        foreach (string subKeyName in remoteDevicesKey.GetSubKeyNames())
                         {
-                            using (RegistryKey registryKey2 = registryKey1.OpenSubKey(subKeyName))
+                            using (RegistryKey deviceKey = remoteDevicesKey.OpenSubKey(subKeyName))
                             {
                                 // Remote subkey names are remembered so that a local subkey with
                                 // the same name is skipped later and the device appears only once.
-                                string str3 = GetDeviceFromRegKey(registryKey2, deviceCounter, true, diagsUtil);
-                                if (str3 != string.Empty)
+                                string device = GetDeviceFromRegKey(deviceKey, deviceCounter, true, diagsUtil);
+                                if (device != string.Empty)
                                 {
-                                    if (string.IsNullOrEmpty(str1))
-                                        str1 = str3;
+                                    if (string.IsNullOrEmpty(remoteDevices))
+                                        remoteDevices = device;
                                     else
-                                        str1 = str1 + "," + str3;
+                                        remoteDevices = remoteDevices + "," + device;
                                     ++deviceCounter;
-                                    stringList.Add(subKeyName);
+                                    listedSubKeyNames.Add(subKeyName);
                                 }
                             }
                         }
                     }
                 }
-                using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath))
+                using (RegistryKey localDevicesKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath))
                 {
-                    string str3 = (string)null;
-                    if (registryKey != null)
+                    string device = null;
+                    if (localDevicesKey != null)
                     {
                         // The local root key itself may describe this machine. GetDeviceFromRegKey
                         // handles the key named "Devices" specially.
-                        str3 = GetDeviceFromRegKey(registryKey, deviceCounter, false, diagsUtil);
-                        if (str3 != string.Empty)
+                        device = GetDeviceFromRegKey(localDevicesKey, deviceCounter, false, diagsUtil);
+                        if (device != string.Empty)
                         {
-                            if (string.IsNullOrEmpty(str2))
-                                str2 = str3;
+                            if (string.IsNullOrEmpty(localDevices))
+                                localDevices = device;
                             else
-                                str2 = str2 + "," + str3;
+                                localDevices = localDevices + "," + device;
                             ++deviceCounter;
                         }
-                        foreach (string subKeyName in registryKey.GetSubKeyNames())
+                        foreach (string subKeyName in localDevicesKey.GetSubKeyNames())
                         {
-                            if (!stringList.Contains(subKeyName))
+                            if (!listedSubKeyNames.Contains(subKeyName))
                             {
-                                using (RegistryKey keyToGetFrom = registryKey.OpenSubKey(subKeyName))
+                                using (RegistryKey deviceKey = localDevicesKey.OpenSubKey(subKeyName))
                                 {
-                                    str3 = GetDeviceFromRegKey(keyToGetFrom, deviceCounter, false, diagsUtil);
-                                    if (str3 != string.Empty)
+                                    device = GetDeviceFromRegKey(deviceKey, deviceCounter, false, diagsUtil);
+                                    if (device != string.Empty)
                                     {
-                                        if (string.IsNullOrEmpty(str2))
-                                            str2 = str3;
+                                        if (string.IsNullOrEmpty(localDevices))
+                                            localDevices = device;
                                         else
-                                            str2 = str2 + "," + str3;
+                                            localDevices = localDevices + "," + device;
                                         ++deviceCounter;
-                                        stringList.Add(subKeyName);
+                                        listedSubKeyNames.Add(subKeyName);
                                     }
                                 }
                             }
@@ -158,12 +153,12 @@ namespace RENROTOR.Utils
             }
             // Local entries come before remote entries in the output. An empty side adds no stray
             // comma.
-            empty1 = str2;
-            if (string.IsNullOrEmpty(empty1))
-                empty1 = str1;
-            else if (!string.IsNullOrEmpty(str1))
-                empty1 = empty1 + "," + str1;
-            return "[" + empty1 + "]";
+            string devices = localDevices;
+            if (string.IsNullOrEmpty(devices))
+                devices = remoteDevices;
+            else if (!string.IsNullOrEmpty(remoteDevices))
+                devices = devices + "," + remoteDevices;
+            return "[" + devices + "]";
         }
 
         private string GetDeviceFromRegKey(
@@ -172,80 +167,80 @@ namespace RENROTOR.Utils
           bool isRemote,
           IAvailableDiagsUtil diagsUtil)
         {
-            bool flag1 = false;
+            bool isThisPC = false;
             // The last path segment is the device id. It is used as the serial number when none is
             // stored.
             // Mono keeps a trailing backslash in the name and lower-cases it.
             string keyName = deviceKey.Name.TrimEnd('\\');
-            string str1 = keyName.Substring(keyName.LastIndexOf("\\") + 1);
-            if (string.Compare(str1, "Devices", true) == 0)
+            string deviceId = keyName.Substring(keyName.LastIndexOf("\\") + 1);
+            if (string.Compare(deviceId, "Devices", true) == 0)
             {
                 // The root "Devices" key is the PC itself. It is listed only on HP machines, and
                 // then it is always Active and may be Managed.
                 if (SysInfo.IsHPMachine)
-                    flag1 = true;
+                    isThisPC = true;
                 else
                     return string.Empty;
             }
-            bool IsLoggedIn = DeviceDetection.IsLoggedIn();
-            if (DeviceDetection.DeviceIsRemoved(deviceKey, isRemote, IsLoggedIn))
+            bool isLoggedIn = DeviceDetection.IsLoggedIn();
+            if (DeviceDetection.DeviceIsRemoved(deviceKey, isRemote, isLoggedIn))
                 return string.Empty;
-            string str2 = (string)deviceKey.GetValue("Active", (object)string.Empty);
+            string active = (string)deviceKey.GetValue("Active", string.Empty);
             if (isRemote)
             {
                 // A remote device counts as active if the local key with the same id says
                 // Active=True.
-                using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath + str1))
+                using (RegistryKey localDeviceKey = Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath + deviceId))
                 {
-                    if (registryKey != null && string.Compare((string)registryKey.GetValue("Active", (object)"False"), "True", true) == 0)
-                        str2 = "True";
+                    if (localDeviceKey != null && string.Compare((string)localDeviceKey.GetValue("Active", "False"), "True", true) == 0)
+                        active = "True";
                 }
             }
-            else if (flag1)
-                str2 = "True";
-            if (string.IsNullOrEmpty(str2))
-                str2 = "False";
-            string str3 = "false";
+            else if (isThisPC)
+                active = "True";
+            if (string.IsNullOrEmpty(active))
+                active = "False";
+            string managed = "false";
             if (isRemote)
             {
-                if (!string.IsNullOrEmpty((string)deviceKey.GetValue("NickName", (object)string.Empty)))
-                    str3 = "true";
+                if (!string.IsNullOrEmpty((string)deviceKey.GetValue("NickName", string.Empty)))
+                    managed = "true";
             }
-            else if (IsLoggedIn)
+            else if (isLoggedIn)
             {
-                if (!string.IsNullOrEmpty((string)deviceKey.GetValue("NickProfile", (object)string.Empty)))
-                    str3 = "true";
+                if (!string.IsNullOrEmpty((string)deviceKey.GetValue("NickProfile", string.Empty)))
+                    managed = "true";
             }
-            else if (!string.IsNullOrEmpty((string)deviceKey.GetValue("NickName", (object)string.Empty)) || flag1 && (CommonUtils.DORDALIODesktopIsInstalled() || CommonUtils.IsRENROTOR9))
-                str3 = "true";
+            else if (!string.IsNullOrEmpty((string)deviceKey.GetValue("NickName", string.Empty)) || isThisPC && (CommonUtils.DORDALIODesktopIsInstalled() || CommonUtils.IsRENROTOR9))
+                managed = "true";
             // SimulateSKU and SimulateSerial take priority over the real ProductNumber and
             // SerialNumber when they are present.
-            string str4 = (string)deviceKey.GetValue("SimulateSKU", deviceKey.GetValue("ProductNumber", (object)string.Empty));
-            string str5 = (string)deviceKey.GetValue("ProductName", (object)string.Empty);
-            string str7 = (string)deviceKey.GetValue("ProductLineCode", (object)string.Empty);
-            string productSeriesOid = (string)deviceKey.GetValue("ProductSeriesOid", (object)string.Empty);
-            string productNameOid = (string)deviceKey.GetValue("ProductNameOid", (object)string.Empty);
-            string str8 = (string)deviceKey.GetValue("ProductType", (object)"1");
-            string detectMethod = this.FormatDetectMethod((string)deviceKey.GetValue("DetectMethod", (object)string.Empty));
-            string str9 = (string)deviceKey.GetValue("SimulateSerial", deviceKey.GetValue("SerialNumber", (object)string.Empty));
-            if (str9 == string.Empty)
-                str9 = str1;
+            string productNumber = (string)deviceKey.GetValue("SimulateSKU", deviceKey.GetValue("ProductNumber", string.Empty));
+            string productName = (string)deviceKey.GetValue("ProductName", string.Empty);
+            string productLineCode = (string)deviceKey.GetValue("ProductLineCode", string.Empty);
+            string productSeriesOid = (string)deviceKey.GetValue("ProductSeriesOid", string.Empty);
+            string productNameOid = (string)deviceKey.GetValue("ProductNameOid", string.Empty);
+            string productType = (string)deviceKey.GetValue("ProductType", "1");
+            string detectMethod = this.FormatDetectMethod((string)deviceKey.GetValue("DetectMethod", string.Empty));
+            string deviceSerialNumber = (string)deviceKey.GetValue("SimulateSerial", deviceKey.GetValue("SerialNumber", string.Empty));
+            if (deviceSerialNumber == string.Empty)
+                deviceSerialNumber = deviceId;
             if (DebugLog.IsDebug)
-                DebugLog.LogDebugMessage("Composing deviceStr for " + str9, DebugLog.IndentType.None);
+                DebugLog.LogDebugMessage("Composing deviceStr for " + deviceSerialNumber, DebugLog.IndentType.None);
             Device device = new Device();
-            device.Pn = HttpUtility.UrlEncode(DeviceDetection.FormatProductNumber(str4));
-            device.Sn = str9;
-            device.Pl = str7;
-            device.PName = HttpUtility.UrlEncode(str5);
+            device.Pn = HttpUtility.UrlEncode(DeviceDetection.FormatProductNumber(productNumber));
+            device.Sn = deviceSerialNumber;
+            device.Pl = productLineCode;
+            device.PName = HttpUtility.UrlEncode(productName);
             device.sOid = productSeriesOid;
             device.pOid = productNameOid;
             // ProductType defaults to "1". A value that isn't numeric throws here.
-            device.Type = Convert.ToInt32(str8);
+            device.Type = Convert.ToInt32(productType);
             device.DetectMethod = detectMethod;
-            device.Location = (string)deviceKey.GetValue("Location", (object)null);
-            if (flag1)
+            device.Location = (string)deviceKey.GetValue("Location", null);
+            if (isThisPC)
                 device.SysID = SysInfo.SysID;
-            string serialNumber = str9;
+            string serialNumber = deviceSerialNumber;
             // This machine's own serial number is blanked before the warranty lookup, and ink,
             // paper and MASL details are skipped for it.
             if (serialNumber == SysInfo.SerialNumber)
@@ -257,15 +252,14 @@ namespace RENROTOR.Utils
             if (!string.IsNullOrEmpty(serialNumber))
             {
                 device.UsedPaperCount = PrinterUtil.GetPaperCount(deviceKey);
-                device.Inklevels = PrinterUtil.GetInkLevel(deviceKey, str9);
+                device.Inklevels = PrinterUtil.GetInkLevel(deviceKey, deviceSerialNumber);
                 device.Masl = PrinterUtil.GetMasl(deviceKey);
             }
-            device.AvailableDiags = diagsUtil.GetAvailableDiags(serialNumber, str8, isRemote, str7);
-            string str10 = SerializeUtil.Serialize<Device>(device);
+            device.AvailableDiags = diagsUtil.GetAvailableDiags(serialNumber, productType, isRemote, productLineCode);
+            string json = SerializeUtil.Serialize<Device>(device);
             // Removes the closing brace of the serialized object and appends Managed and Active as
             // raw JSON booleans, which is why both must be "true" or "false".
-            string str11 = str10.Substring(0, str10.Length - 1) + ",\"Managed\":" + str3 + ",\"Active\":" + str2.ToLowerInvariant() + "}";
-            return str11;
+            return json.Substring(0, json.Length - 1) + ",\"Managed\":" + managed + ",\"Active\":" + active.ToLowerInvariant() + "}";
         }
 
         public static bool DeviceIsRemoved(RegistryKey deviceKey, bool isRemote) => DeviceDetection.DeviceIsRemoved(deviceKey, isRemote, DeviceDetection.IsLoggedIn());
@@ -291,26 +285,26 @@ namespace RENROTOR.Utils
         {
             if (isRemote)
             {
-                if (string.Compare((string)deviceKey.GetValue("IsRemoved", (object)string.Empty), "True", true) == 0)
+                if (string.Compare((string)deviceKey.GetValue("IsRemoved", string.Empty), "True", true) == 0)
                     return true;
             }
             else
             {
-                string str1 = string.Empty;
-                string str2;
+                string nickName = string.Empty;
+                string removed;
                 if (isLoggedIn)
                 {
-                    str2 = (string)deviceKey.GetValue("IsRemovedProfile", (object)string.Empty);
-                    str1 = (string)deviceKey.GetValue("NickProfile", (object)string.Empty);
+                    removed = (string)deviceKey.GetValue("IsRemovedProfile", string.Empty);
+                    nickName = (string)deviceKey.GetValue("NickProfile", string.Empty);
                 }
                 else
                 {
-                    str2 = (string)deviceKey.GetValue("IsRemoved", (object)string.Empty);
-                    str1 = (string)deviceKey.GetValue("NickName", (object)string.Empty);
+                    removed = (string)deviceKey.GetValue("IsRemoved", string.Empty);
+                    nickName = (string)deviceKey.GetValue("NickName", string.Empty);
                 }
-                if (string.Compare(str2, "True", true) == 0)
+                if (string.Compare(removed, "True", true) == 0)
                     return true;
-                if (string.Compare((string)deviceKey.GetValue("Active", (object)string.Empty), "False", true) == 0 && string.IsNullOrEmpty(str1))
+                if (string.Compare((string)deviceKey.GetValue("Active", string.Empty), "False", true) == 0 && string.IsNullOrEmpty(nickName))
                     return true;
             }
             return false;
