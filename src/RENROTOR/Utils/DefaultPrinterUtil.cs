@@ -22,28 +22,27 @@ namespace RENROTOR.Utils
         internal List<DeviceDetectionObjects> SetDefaultPrinter(
           List<DeviceDetectionObjects> deviceList)
         {
-            List<DeviceDetectionObjects> detectionObjectsList = deviceList;
             // Every flag is reset first, so an entry left "true" by an earlier call can't survive
             // when no rule matches now.
-            foreach (DeviceDetectionObjects deviceDetectionObjects in detectionObjectsList)
-                deviceDetectionObjects.IsDefault = "false";
+            foreach (DeviceDetectionObjects device in deviceList)
+                device.IsDefault = "false";
             string defaultPrinterName = GetDefaultPrinterName();
             if (string.IsNullOrEmpty(defaultPrinterName))
-                return detectionObjectsList;
+                return deviceList;
             string defaultPrinterPort = GetDefaultPrinterPort(defaultPrinterName);
             if (!string.IsNullOrEmpty(defaultPrinterPort))
             {
-                for (int index = 0; index < detectionObjectsList.Count; ++index)
+                for (int index = 0; index < deviceList.Count; ++index)
                 {
                     // Matches if the port name equals the device IPv4 address, ignoring case, or
                     // if the printer name contains the device host name. The && binds tighter than
                     // ||, so the host-name test only needs HostName to be non-empty.
-                    if (string.Compare(defaultPrinterPort, detectionObjectsList[index].Ipv4Address, true) == 0 || !string.IsNullOrEmpty(detectionObjectsList[index].HostName) && defaultPrinterName.ToLowerInvariant().Contains(detectionObjectsList[index].HostName.ToLowerInvariant()))
+                    if (string.Compare(defaultPrinterPort, deviceList[index].Ipv4Address, true) == 0 || !string.IsNullOrEmpty(deviceList[index].HostName) && defaultPrinterName.ToLowerInvariant().Contains(deviceList[index].HostName.ToLowerInvariant()))
                     {
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - Set IsDefault to true for " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
-                        detectionObjectsList[index].IsDefault = "true";
-                        return detectionObjectsList;
+                            DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - Set IsDefault to true for " + deviceList[index].SerialNumber, DebugLog.IndentType.None);
+                        deviceList[index].IsDefault = "true";
+                        return deviceList;
                     }
                 }
             }
@@ -53,28 +52,26 @@ namespace RENROTOR.Utils
             {
                 if (registryKey != null)
                 {
-                    string str2 = (string)registryKey.GetValue("HPEWSIPAddress");
-                    if (!string.IsNullOrEmpty(str2))
+                    string ewsIPAddress = (string)registryKey.GetValue("HPEWSIPAddress");
+                    if (!string.IsNullOrEmpty(ewsIPAddress))
                     {
-                        for (int index = 0; index < detectionObjectsList.Count; ++index)
+                        for (int index = 0; index < deviceList.Count; ++index)
                         {
                             // The address must stand whole in the value, so "10.0.0.1" doesn't match
                             // "10.0.0.15", and a device without one is skipped.
-                            if (!string.IsNullOrEmpty(detectionObjectsList[index].Ipv4Address) && Regex.IsMatch(str2, "(?<![\\d.])" + Regex.Escape(detectionObjectsList[index].Ipv4Address) + "(?![\\d.])"))
+                            if (!string.IsNullOrEmpty(deviceList[index].Ipv4Address) && Regex.IsMatch(ewsIPAddress, "(?<![\\d.])" + Regex.Escape(deviceList[index].Ipv4Address) + "(?![\\d.])"))
                             {
                                 if (DebugLog.IsDebug)
-                                    DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare IP in HPEWSIPAddress, set IsDefault to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
-                                detectionObjectsList[index].IsDefault = "true";
-                                return detectionObjectsList;
+                                    DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare IP in HPEWSIPAddress, set IsDefault to true for printer " + deviceList[index].SerialNumber, DebugLog.IndentType.None);
+                                deviceList[index].IsDefault = "true";
+                                return deviceList;
                             }
-                            // This reads HostName from deviceList, which is the same list object as
-                            // detectionObjectsList.
-                            if (!string.IsNullOrEmpty(deviceList[index].HostName) && str2.ToLowerInvariant().Contains(deviceList[index].HostName.ToLowerInvariant()))
+                            if (!string.IsNullOrEmpty(deviceList[index].HostName) && ewsIPAddress.ToLowerInvariant().Contains(deviceList[index].HostName.ToLowerInvariant()))
                             {
                                 if (DebugLog.IsDebug)
-                                    DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare IP in HPEWSIPAddress, set IsDefault to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
-                                detectionObjectsList[index].IsDefault = "true";
-                                return detectionObjectsList;
+                                    DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare IP in HPEWSIPAddress, set IsDefault to true for printer " + deviceList[index].SerialNumber, DebugLog.IndentType.None);
+                                deviceList[index].IsDefault = "true";
+                                return deviceList;
                             }
                         }
                     }
@@ -85,43 +82,43 @@ namespace RENROTOR.Utils
             HardAddressInfo defaultPrinterAddress = GetDefaultPrinterAddress(defaultPrinterPort);
             if (defaultPrinterAddress != null)
             {
-                for (int index = 0; index < detectionObjectsList.Count; ++index)
+                for (int index = 0; index < deviceList.Count; ++index)
                 {
                     // Per device, a non-empty port IPAddress is the only thing compared. The host
                     // name is tried only when the port has no IPAddress.
                     if (!string.IsNullOrEmpty(defaultPrinterAddress.IPAddress))
                     {
-                        if (string.Compare(defaultPrinterAddress.IPAddress, detectionObjectsList[index].Ipv4Address, true) == 0)
+                        if (string.Compare(defaultPrinterAddress.IPAddress, deviceList[index].Ipv4Address, true) == 0)
                         {
                             if (DebugLog.IsDebug)
-                                DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare IP, set IsDefault to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
-                            detectionObjectsList[index].IsDefault = "true";
-                            return detectionObjectsList;
+                                DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare IP, set IsDefault to true for printer " + deviceList[index].SerialNumber, DebugLog.IndentType.None);
+                            deviceList[index].IsDefault = "true";
+                            return deviceList;
                         }
                     }
-                    else if (!string.IsNullOrEmpty(defaultPrinterAddress.HostName) && !string.IsNullOrEmpty(detectionObjectsList[index].HostName) && defaultPrinterAddress.HostName.ToLowerInvariant().Contains(detectionObjectsList[index].HostName.ToLowerInvariant()))
+                    else if (!string.IsNullOrEmpty(defaultPrinterAddress.HostName) && !string.IsNullOrEmpty(deviceList[index].HostName) && defaultPrinterAddress.HostName.ToLowerInvariant().Contains(deviceList[index].HostName.ToLowerInvariant()))
                     {
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare host name, set IsDefault to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
-                        detectionObjectsList[index].IsDefault = "true";
-                        return detectionObjectsList;
+                            DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare host name, set IsDefault to true for printer " + deviceList[index].SerialNumber, DebugLog.IndentType.None);
+                        deviceList[index].IsDefault = "true";
+                        return deviceList;
                     }
                 }
             }
             // Fallback that compares model names both ways, ignoring case. For example, the name
             // "Office 123 series" contains the model "office 123", so that device matches.
-            for (int index = 0; index < detectionObjectsList.Count; ++index)
+            for (int index = 0; index < deviceList.Count; ++index)
             {
-                string lower = detectionObjectsList[index].ModelName;
-                if (!string.IsNullOrEmpty(lower))
+                string modelName = deviceList[index].ModelName;
+                if (!string.IsNullOrEmpty(modelName))
                 {
-                    lower = lower.ToLowerInvariant();
-                    if (defaultPrinterName.ToLowerInvariant().Contains(lower) || lower.Contains(defaultPrinterName.ToLowerInvariant()))
+                    modelName = modelName.ToLowerInvariant();
+                    if (defaultPrinterName.ToLowerInvariant().Contains(modelName) || modelName.Contains(defaultPrinterName.ToLowerInvariant()))
                     {
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare model name, set IsDefaultPrinter to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
-                        detectionObjectsList[index].IsDefault = "true";
-                        return detectionObjectsList;
+                            DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare model name, set IsDefaultPrinter to true for printer " + deviceList[index].SerialNumber, DebugLog.IndentType.None);
+                        deviceList[index].IsDefault = "true";
+                        return deviceList;
                     }
                 }
             }
@@ -130,43 +127,43 @@ namespace RENROTOR.Utils
             string numberPartFromModelName = GetNumberPartFromModelName(defaultPrinterName);
             if (!string.IsNullOrEmpty(numberPartFromModelName))
             {
-                for (int index = 0; index < detectionObjectsList.Count; ++index)
+                for (int index = 0; index < deviceList.Count; ++index)
                 {
-                    string modelName = GetNumberPartFromModelName(detectionObjectsList[index].ModelName);
-                    if (string.Compare(numberPartFromModelName, modelName, true) == 0)
+                    string numberPart = GetNumberPartFromModelName(deviceList[index].ModelName);
+                    if (string.Compare(numberPartFromModelName, numberPart, true) == 0)
                     {
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare number part in model name, Set IsDefaultPrinter to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
-                        detectionObjectsList[index].IsDefault = "true";
-                        return detectionObjectsList;
+                            DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare number part in model name, Set IsDefaultPrinter to true for printer " + deviceList[index].SerialNumber, DebugLog.IndentType.None);
+                        deviceList[index].IsDefault = "true";
+                        return deviceList;
                     }
                 }
                 try
                 {
-                    // Treats the token as a range written as two numbers. For "100-200", str3 is
-                    // "100" and str4 is "200". A device whose first number falls between them, in
-                    // either order, matches.
-                    string str3 = Regex.Match(numberPartFromModelName, "\\d+").Value;
-                    int num = numberPartFromModelName.IndexOf(str3) + str3.Length;
-                    string str4 = Regex.Match(numberPartFromModelName.Substring(num), "\\d+").Value;
+                    // Treats the token as a range written as two numbers. For "100-200", firstNumber
+                    // is "100" and secondNumber is "200". A device whose first number falls between
+                    // them, in either order, matches.
+                    string firstNumber = Regex.Match(numberPartFromModelName, "\\d+").Value;
+                    int afterFirstNumber = numberPartFromModelName.IndexOf(firstNumber) + firstNumber.Length;
+                    string secondNumber = Regex.Match(numberPartFromModelName.Substring(afterFirstNumber), "\\d+").Value;
                     // Convert.ToInt32 on an empty match returns 0, so a token with a single number
                     // gives a range from that number to 0. If the numbers are too large for an
                     // int, the outer catch ends the search.
-                    int int32_1 = Convert.ToInt32(str3);
-                    int int32_2 = Convert.ToInt32(str4);
-                    for (int index = 0; index < detectionObjectsList.Count; ++index)
+                    int rangeStart = Convert.ToInt32(firstNumber);
+                    int rangeEnd = Convert.ToInt32(secondNumber);
+                    for (int index = 0; index < deviceList.Count; ++index)
                     {
                         // A device whose model number can't be parsed is skipped without ending
                         // the loop.
                         try
                         {
-                            int int32_3 = Convert.ToInt32(Regex.Match(GetNumberPartFromModelName(detectionObjectsList[index].ModelName), "\\d+").Value);
-                            if (int32_1 <= int32_3 && int32_3 <= int32_2 || int32_2 <= int32_3 && int32_3 <= int32_1)
+                            int modelNumber = Convert.ToInt32(Regex.Match(GetNumberPartFromModelName(deviceList[index].ModelName), "\\d+").Value);
+                            if (rangeStart <= modelNumber && modelNumber <= rangeEnd || rangeEnd <= modelNumber && modelNumber <= rangeStart)
                             {
                                 if (DebugLog.IsDebug)
-                                    DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare number range, Set IsDefaultPrinter to true for printer " + detectionObjectsList[index].SerialNumber, DebugLog.IndentType.None);
-                                detectionObjectsList[index].IsDefault = "true";
-                                return detectionObjectsList;
+                                    DebugLog.LogDebugMessage("DeviceDetectionProxy - SetDefaultPrinter() - By compare number range, Set IsDefaultPrinter to true for printer " + deviceList[index].SerialNumber, DebugLog.IndentType.None);
+                                deviceList[index].IsDefault = "true";
+                                return deviceList;
                             }
                         }
                         catch (Exception)
@@ -180,7 +177,7 @@ namespace RENROTOR.Utils
                         DebugLog.LogDebugMessage("DefaultPrinterUtil - SetDefaultPrinter() - Exception: " + ex.Message, DebugLog.IndentType.None);
                 }
             }
-            return detectionObjectsList;
+            return deviceList;
         }
 
         /// <summary>
@@ -191,10 +188,10 @@ namespace RENROTOR.Utils
         {
             if (string.IsNullOrEmpty(modelName))
                 return string.Empty;
-            foreach (string str in modelName.Split(' '))
+            foreach (string word in modelName.Split(' '))
             {
-                if (str.Any(new Func<char, bool>(char.IsDigit)))
-                    return str;
+                if (word.Any(char.IsDigit))
+                    return word;
             }
             return string.Empty;
         }
@@ -233,7 +230,7 @@ namespace RENROTOR.Utils
 
         private string GetDefaultPrinterPort(string defaultPrinterName)
         {
-            string str = string.Empty;
+            string port = string.Empty;
             // Escapes backslashes and quotes so the name can sit inside a WQL string literal.
             string escapedName = (defaultPrinterName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
             // The leading % makes LIKE match any printer whose name ends with the given name, such
@@ -247,7 +244,7 @@ namespace RENROTOR.Utils
                     {
                         foreach (ManagementBaseObject instance in objectCollection)
                         {
-                            str = ((ManagementObject)instance)["PortName"].ToString();
+                            port = instance["PortName"].ToString();
                             if (string.Compare(instance["Name"]?.ToString(), defaultPrinterName, true) == 0)
                                 break;
                         }
@@ -259,30 +256,30 @@ namespace RENROTOR.Utils
                     }
                 }
             }
-            return str;
+            return port;
         }
 
         private string GetDefaultPrinterName()
         {
             try
             {
-                string s = string.Empty;
+                string device = string.Empty;
                 // The per-user Device value has the form "name,driver,port". Only the part before
                 // the first comma is the printer name.
                 using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows"))
                 {
                     if (registryKey != null)
-                        s = (string)registryKey.GetValue("Device");
+                        device = (string)registryKey.GetValue("Device");
                 }
                 if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage("DeviceDetectionProxy - GetDefaultPrinterName() - Device: " + s, DebugLog.IndentType.None);
-                if (!string.IsNullOrEmpty(s))
+                    DebugLog.LogDebugMessage("DeviceDetectionProxy - GetDefaultPrinterName() - Device: " + device, DebugLog.IndentType.None);
+                if (!string.IsNullOrEmpty(device))
                 {
-                    int length = s.IndexOf(",");
+                    int commaIndex = device.IndexOf(",");
                     // A leading comma gives index 0, and in that case the whole value is returned.
-                    if (length > 0)
-                        return s.Substring(0, length);
-                    return s;
+                    if (commaIndex > 0)
+                        return device.Substring(0, commaIndex);
+                    return device;
                 }
             }
             catch (Exception ex)
