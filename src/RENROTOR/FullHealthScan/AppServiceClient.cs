@@ -46,13 +46,13 @@ namespace RENROTOR.FullHealthScan
                     if (response.Status == AppServiceResponseStatus.Success)
                     {
                         // Get the responded healthscan status
-                        if (response.Message.TryGetValue("HealthScanStatus", out object status1) && status1 != null)
+                        if (response.Message.TryGetValue("HealthScanStatus", out object healthScanStatus) && healthScanStatus != null)
                         {
                             if (DebugLog.IsDebug)
                             {
-                                DebugLog.LogDebugMessage($"AppServiceClient - CallAppServiceAsync() - App service responded HealthScanStatus：{status1.ToString()}", DebugLog.IndentType.None);
+                                DebugLog.LogDebugMessage($"AppServiceClient - CallAppServiceAsync() - App service responded HealthScanStatus：{healthScanStatus.ToString()}", DebugLog.IndentType.None);
                             }
-                            return status1.ToString();
+                            return healthScanStatus.ToString();
                         }
                         else if (DebugLog.IsDebug)
                         {

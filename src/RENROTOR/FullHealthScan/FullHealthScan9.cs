@@ -103,13 +103,13 @@ namespace RENROTOR.FullHealthScan
             return false;
         }
 
-        public async System.Threading.Tasks.Task StartFullHealthScanAsync()
+        public async Task StartFullHealthScanAsync()
         {
             StartEstimateProgressMonitor();
             try
             {
-                string s_HealthScanStatus = status_Error;
-                System.Threading.Tasks.Task<string> healthScanTask = new AppServiceClient().CallAppServiceAsync(_strCredentials, _data);
+                string healthScanStatus = status_Error;
+                Task<string> healthScanTask = new AppServiceClient().CallAppServiceAsync(_strCredentials, _data);
                 using (CancellationTokenSource timeoutHealthScan = new CancellationTokenSource())
                 {
                     // Timeout is in seconds, so a value of 600 waits 600000 ms. On timeout the
@@ -121,17 +121,17 @@ namespace RENROTOR.FullHealthScan
                         timeoutHealthScan.Cancel();
                         // Awaiting again rethrows any scan failure into the catch below, which
                         // stops the progress and posts "Error".
-                        s_HealthScanStatus = await healthScanTask;
+                        healthScanStatus = await healthScanTask;
                     }
                     else
                     {
-                        s_HealthScanStatus = status_Timeout;
+                        healthScanStatus = status_Timeout;
                     }
                 }
 
                 StopEstimateProgressMonitor();
 
-                PostHealthScanStatus(s_HealthScanStatus, 100);
+                PostHealthScanStatus(healthScanStatus, 100);
             }
             catch (Exception e)
             {

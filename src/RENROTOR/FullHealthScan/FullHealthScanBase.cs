@@ -59,14 +59,12 @@ namespace RENROTOR.FullHealthScan
                 return false;
             }
 
-            // SerialNumber goes into localPN and ProductNumber into localSN, and the comparison
-            // below is crossed to suit: Pn is matched against localSN and Sn against localPN.
-            string localPN = SysInfo.SerialNumber;
-            string localSN = SysInfo.ProductNumber;
+            string localSN = SysInfo.SerialNumber;
+            string localPN = SysInfo.ProductNumber;
             // Drops anything from '#' on, e.g. "ABC12#XYZ" becomes "ABC12".
-            if (!string.IsNullOrEmpty(localSN) && localSN.Contains("#"))
+            if (!string.IsNullOrEmpty(localPN) && localPN.Contains("#"))
             {
-                localSN = localSN.Substring(0, localSN.IndexOf("#"));
+                localPN = localPN.Substring(0, localPN.IndexOf("#"));
             }
 
             string dcPN = CommandLineParser.Pn;
@@ -81,7 +79,7 @@ namespace RENROTOR.FullHealthScan
                 }
             }
             // Both comparisons ignore case.
-            if (string.Compare(dcPN, localSN, true) == 0 && string.Compare(CommandLineParser.Sn, localPN, true) == 0)
+            if (string.Compare(dcPN, localPN, true) == 0 && string.Compare(CommandLineParser.Sn, localSN, true) == 0)
             {
                 return true;
             }
