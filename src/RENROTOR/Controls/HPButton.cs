@@ -24,7 +24,7 @@ namespace RENROTOR.Controls
                 if (!_IsLinkButton)
                     SetNormalColor();
                 else
-                    SeLinkColor();
+                    SetLinkColor();
             }
         }
         /// <summary>
@@ -38,7 +38,7 @@ namespace RENROTOR.Controls
             set {
                 _IsLinkButton = value;
                 if (value) {
-                    SeLinkColor();
+                    SetLinkColor();
                 } else {
                     SetNormalColor();
                 }
@@ -49,7 +49,7 @@ namespace RENROTOR.Controls
         /// Link style: regular font and white background, so only the text colour marks it as a
         /// link.
         /// </summary>
-        private void SeLinkColor() {
+        private void SetLinkColor() {
             this.Font = linkFont;
             this.BackColor = Color.White;
             this.Cursor = Cursors.Hand;
@@ -82,7 +82,7 @@ namespace RENROTOR.Controls
 
         private void HPButton_EnabledChanged(object sender, System.EventArgs e) {
             if (IsLinkButton) {
-                SeLinkColor();
+                SetLinkColor();
             } else {
                 SetNormalColor();
             }
@@ -134,7 +134,7 @@ namespace RENROTOR.Controls
             if (Enabled) {
                 if (!IsLinkButton) {
                     // Hover darkens the colour; the matching MouseLeave restores it through
-                    // SetNormalColor or SeLinkColor.
+                    // SetNormalColor or SetLinkColor.
                     this.BackColor = _IsRedButton ? hpRedHiLite : hpBlueHiLite;
                 } else {
                     this.BackColor = Color.White;
@@ -164,7 +164,7 @@ namespace RENROTOR.Controls
 
         private void HPButton_MouseLeave(object sender, System.EventArgs e) {
             if (IsLinkButton) {
-                SeLinkColor();
+                SetLinkColor();
             } else {
                 SetNormalColor();
             }

@@ -37,17 +37,17 @@ namespace RENROTOR.Utils
             _HSADeviceList = new List<DeviceDetectionObjects>();
             for (int i = 0; i < HSADeviceList.Count; i++)
             {
-                DeviceDetectionObjects hsaDevivce = HSADeviceList[i];
+                DeviceDetectionObjects hsaDevice = HSADeviceList[i];
 
                 // The product number is trimmed at '#' before validation, so "ABC12#B19" is
                 // checked as "ABC12"; the input object itself is modified.
-                hsaDevivce.ModelNumber = FormatProductNumber(HSADeviceList[i].ModelNumber);
+                hsaDevice.ModelNumber = FormatProductNumber(HSADeviceList[i].ModelNumber);
 
-                if (SerialNumberIsValid(hsaDevivce.SerialNumber) && ProductNumberIsValid(hsaDevivce.ModelNumber))
+                if (SerialNumberIsValid(hsaDevice.SerialNumber) && ProductNumberIsValid(hsaDevice.ModelNumber))
                 {
                     if (DebugLog.IsDebug)
-                        DebugLog.LogDebugMessage("DORDALIODeviceUtils - DORDALIODeviceUtils() - SN and PN are valid. Add device " + hsaDevivce.SerialNumber);
-                    _HSADeviceList.Add(hsaDevivce);
+                        DebugLog.LogDebugMessage("DORDALIODeviceUtils - DORDALIODeviceUtils() - SN and PN are valid. Add device " + hsaDevice.SerialNumber);
+                    _HSADeviceList.Add(hsaDevice);
                 }
             }
         }
@@ -182,11 +182,11 @@ namespace RENROTOR.Utils
 
                         if (deviceInfo.PIDRetry)
                         {
-                            DeviceInformation deviceInfoInfo = new DeviceInformation();
-                            deviceInfoInfo.IsSamsung = false;
-                            deviceInfoInfo.ProductNumber = deviceInfo.ProductNumber;
-                            deviceInfoInfo.ProductName = deviceInfo.ProductName;
-                            getDeviceListInformationRequest.DeviceList.Add(deviceInfoInfo);
+                            DeviceInformation deviceInformation = new DeviceInformation();
+                            deviceInformation.IsSamsung = false;
+                            deviceInformation.ProductNumber = deviceInfo.ProductNumber;
+                            deviceInformation.ProductName = deviceInfo.ProductName;
+                            getDeviceListInformationRequest.DeviceList.Add(deviceInformation);
                             deviceSNList.Add(deviceInfo.SerialNumber);
                         }
                     }
@@ -240,9 +240,9 @@ namespace RENROTOR.Utils
                 {
                     if (pInfo.CanRead && pInfo.PropertyType == typeof(string))
                     {
-                        object obj2 = pInfo.GetValue(pidDeviceInfo);
+                        object value = pInfo.GetValue(pidDeviceInfo);
 
-                        if (obj2 == null)
+                        if (value == null)
                         {
                             continue;
                         }
@@ -259,15 +259,15 @@ namespace RENROTOR.Utils
                             || pInfo.Name == "ImageLink"
                             || pInfo.Name == "ManualLink"
                             || pInfo.Name == "SupportLink")
-                            && !obj2.ToString().ToLowerInvariant().StartsWith("http://")
-                            && !obj2.ToString().ToLowerInvariant().StartsWith("https://"))
+                            && !value.ToString().ToLowerInvariant().StartsWith("http://")
+                            && !value.ToString().ToLowerInvariant().StartsWith("https://"))
                         {
                             continue;
                         }
 
                         if (pInfo.Name == "SecondarySerialNumber")
                         {
-                            SaveStringToHKLM(serialNumber, "SamsungSerial", obj2.ToString());
+                            SaveStringToHKLM(serialNumber, "SamsungSerial", value.ToString());
                         }
                         else
                         {
@@ -293,7 +293,7 @@ namespace RENROTOR.Utils
                                 }
                             }
                             
-                            SaveStringToHKLM(serialNumber, pInfo.Name, obj2.ToString());
+                            SaveStringToHKLM(serialNumber, pInfo.Name, value.ToString());
                         }
                     }
                 }

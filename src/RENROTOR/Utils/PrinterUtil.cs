@@ -123,20 +123,20 @@ namespace RENROTOR.Utils
         {
             // Get the IDF URL to use for supports data for printers from registry, Production is the default
             string idfUrl = "https://idf.example/ediags";
-            RegistryKey value = Registry.LocalMachine.OpenSubKey(@"Software\" + CommonUtils.Set64BitPath() + @"MellaDor\HPSSF");
-            if (value != null)
+            RegistryKey ssfKey = Registry.LocalMachine.OpenSubKey(@"Software\" + CommonUtils.Set64BitPath() + @"MellaDor\HPSSF");
+            if (ssfKey != null)
             {
                 // The registry value overrides the built-in URL only when it is present and
                 // non-empty.
-                if (value.GetValue("IdfUrl") != null)
+                if (ssfKey.GetValue("IdfUrl") != null)
                 {
-                    string val = value.GetValue("IdfUrl").ToString();
+                    string val = ssfKey.GetValue("IdfUrl").ToString();
                     if (!string.IsNullOrEmpty(val))
                     {
                         idfUrl = val;
                     }
                 }
-                value.Close();
+                ssfKey.Close();
             }
 
             string idfCheckLib = IDFAssemblyPath + @"HP.SSF.Controllers.IdfClient.dll";

@@ -7,7 +7,7 @@ namespace RENROTOR.Utils
 {
     class RegistryHelper9:IRegistryHelper
     {
-        public void SetValueForDevice(string serinalNumber, string valName, string val)
+        public void SetValueForDevice(string serialNumber, string valName, string val)
         {
             try
             {
@@ -16,7 +16,7 @@ namespace RENROTOR.Utils
                 Task.Run(async () =>
                {
                    //The Device registry Path
-                   string deviceRegPath = "HKEY_LOCAL_MACHINE" + "\\" + CommonUtils.LocalDevicesRegPath + "\\" + serinalNumber;
+                   string deviceRegPath = "HKEY_LOCAL_MACHINE" + "\\" + CommonUtils.LocalDevicesRegPath + "\\" + serialNumber;
 
                    //Check if the device registry path already exist or has to be created
                    using (Microsoft.Win32.RegistryKey devicesKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(CommonUtils.LocalDevicesRegPath))
