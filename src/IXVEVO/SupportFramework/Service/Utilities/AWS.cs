@@ -98,8 +98,7 @@ namespace IXVEVO.SupportFramework.Service.Utilities
                 webrequest.Headers.Add("x-amz-content-sha256", hashedRequestPayload);
                 // A fresh GUID per call makes every request distinct, alongside the no-cache
                 // policy set in the static constructor.
-                var rq = Guid.NewGuid().ToString();
-                webrequest.Headers.Add("x-api-cacheId", rq);                
+                webrequest.Headers.Add("x-api-cacheId", Guid.NewGuid().ToString());
                 webrequest.ContentLength = requestData.Length;
                                 
                 var data = Encoding.UTF8.GetBytes(requestData);
@@ -185,8 +184,7 @@ namespace IXVEVO.SupportFramework.Service.Utilities
                     // sends no body.
                     webrequest.Headers.Add("x-amz-content-sha256", CreateRequestPayload(authorization));
                 }
-                var rq = Guid.NewGuid().ToString();
-                webrequest.Headers.Add("x-api-cacheId", rq); 
+                webrequest.Headers.Add("x-api-cacheId", Guid.NewGuid().ToString());
 
                 var result = string.Empty;
                 using (var response = webrequest.GetResponse() as HttpWebResponse)
@@ -307,14 +305,14 @@ namespace IXVEVO.SupportFramework.Service.Utilities
                 return commonLoaded;
             }
 
-            string val = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
+            string programFiles = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
             // On 64-bit Windows the library sits under "Program Files (x86)" on the system drive.
             if (RENROTOR.Utils.CommonUtils.Is64BitSystem())
             {
-                val = Path.GetPathRoot(System.Environment.SystemDirectory) + @"Program Files (x86)";
+                programFiles = Path.GetPathRoot(System.Environment.SystemDirectory) + @"Program Files (x86)";
             }
 
-            string filename = val + @"\IXVEVO\IXVEVO Support Framework\Resources\IXVEVO.SupportFramework.Common.dll";
+            string filename = programFiles + @"\IXVEVO\IXVEVO Support Framework\Resources\IXVEVO.SupportFramework.Common.dll";
             try
             {
                 if (WinTrust.VerifyHPSignature(filename))
