@@ -41,8 +41,8 @@ namespace RENROTOR.Utils
             if (DebugLog.IsDebug)
                 DebugLog.LogDebugMessage("DeviceDetection - DeviceDetectionSSF() - ENTRY", DebugLog.IndentType.None);
             
-            string assemblyName = "HP.SupportFramework.ServiceManager";
-            string typeName = "HP.SupportFramework.ServiceManager.Interfaces.ServiceInterface";
+            string assemblyName = CommonUtils.ServiceManagerDll;
+            string typeName = CommonUtils.ServiceInterfaceClass;
             // Fetches the service singleton by reflection. It becomes the target instance for the
             // later calls.
             object serviceInterface = DynamicInvoke.Invoke(assemblyName, typeName, "Instance", null, null, false, false);
